@@ -1,0 +1,8 @@
+namespace MeldeTec;
+
+public record struct PeriodItem
+{
+    public int PeriodNo { get; set; } = -1;
+    public DateTime? StartDate { get; set; } = null;
+    public DateTime? StopDate { get; set; } = null;
+}
