@@ -230,7 +230,7 @@ namespace MeldeTec
                                         break;
                                     case (int)GLPostingFormatLineCondition.SumCurrentAcc: //83
                                         inAmount = QXDBRow.GetFieldValueDecimal(ref reader, "sumcurrentacc");
-                                        accCode = await GetCurrentAccountCodeAsync(ncDocNo: docno).ConfigureAwait(false);
+                                        accCode = await GetCurrentAccountCodeAsync(docNo: docno).ConfigureAwait(false);
                                         break;
                                     case (int)GLPostingFormatLineCondition.OCash: //90
                                         containDepAmt = true;

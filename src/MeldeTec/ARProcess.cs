@@ -1,12 +1,8 @@
-using MeldeTec.Licensing;
 using QXLib;
-using QXLib.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static QXLib.QXConst;
-using static QXLib.QXSQL;
 using QXLib.Extensions;
 
 namespace MeldeTec
@@ -214,12 +210,12 @@ namespace MeldeTec
                                 debtTableTb.Add("chqonhand", 0.0M, QXDBType.Decimal);
                                 debtTableTb.Add("creditonhand", 0.0M, QXDBType.Decimal);
                                 debtTableTb.Add("chqreturn", 0.0M, QXDBType.Decimal);
-                                debtTableTb.Add("currencycode", this.CompanyProfile.HCurrencyCode, QXDBType.String);
+                                debtTableTb.Add("currencycode", CompanyProfile.HCurrencyCode, QXDBType.String);
 
                                 // ตรวจสอบว่า Record มีอยู่แล้วหรือไม่ ถ้ามีให้ Update แต่ถ้าไม่มีให้ Insert
                                 var findPeriodDebtTable = debtTableItems.FirstOrDefault(p => string.Equals(p.Code, result.ArCode, StringComparison.OrdinalIgnoreCase)
                                                                         && p.PeriodNo == result.PeriodNo
-                                                                        && string.Equals(p.CurrencyCode, this.CompanyProfile.HCurrencyCode, StringComparison.OrdinalIgnoreCase));
+                                                                        && string.Equals(p.CurrencyCode, CompanyProfile.HCurrencyCode, StringComparison.OrdinalIgnoreCase));
                                 if (findPeriodDebtTable != null)
                                 {
                                     await debtTableTb.ExecUpdateAsync($"roworder = {findPeriodDebtTable.RowOrder}").ConfigureAwait(false);

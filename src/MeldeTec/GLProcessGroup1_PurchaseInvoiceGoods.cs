@@ -228,7 +228,7 @@ public class GLProcessGroup1_PurchaseInvoiceGoods : GLProcessWorker
                                     decAmount = QXDBRow.GetFieldValueDecimal(ref dr, "SumBankAmount");
                                     if (decAmount > 0)
                                     {
-                                        var lstTransferLines = PostBankTransferSub(strDocNo, 1, wvDRorCR: iIsDebit);
+                                        var lstTransferLines = PostBankTransferSub(strDocNo, 1, 1, iIsDebit);
                                         if (lstTransferLines != null)
                                             lstTransferLines.ForEach(lineItem =>
                                             {
@@ -368,8 +368,8 @@ public class GLProcessGroup1_PurchaseInvoiceGoods : GLProcessWorker
 
                                     decAmount = new decimal(0.0);
                                     var ItemLines = await
-                                            PostAPProjectItemAsync(strDocNo, (PurchaseInvoiceDocType)DocProcessParameter.SubDocType, tmpAccount, wvDRorCR: iIsDebit,
-                                                subDocType: (int)PurchaseInvoiceDocType.Invoice)
+                                            PostAPProjectItemAsync(strDocNo, (PurchaseInvoiceDocType)DocProcessParameter.SubDocType, tmpAccount, 0, iIsDebit,
+                                                (int)PurchaseInvoiceDocType.Invoice)
                                         .ConfigureAwait(false);
                                     ItemLines.ForEach(lineItem => toSaveDoc.DocLines?.Add(lineItem));
                                     break;
@@ -377,7 +377,7 @@ public class GLProcessGroup1_PurchaseInvoiceGoods : GLProcessWorker
                                     decAmount = new decimal(0.0);
 
                                     var ItemLines3 = await
-                                            PostAPProjectItem2Async(strDocNo, (PurchaseInvoiceDocType)DocProcessParameter.SubDocType, tmpAccount, wvDRorCR: iIsDebit, subDocType: (int)PurchaseInvoiceDocType.Invoice)
+                                            PostAPProjectItem2Async(strDocNo, (PurchaseInvoiceDocType)DocProcessParameter.SubDocType, tmpAccount, 0, iIsDebit, (int)PurchaseInvoiceDocType.Invoice)
                                         .ConfigureAwait(false);
                                     ItemLines3.ForEach(lineItem => toSaveDoc.DocLines?.Add(lineItem));
                                     break;

@@ -46,7 +46,96 @@ namespace MeldeTec
     {
         Purchase,
         GoodsReceipt,
-        InvoiceReceipt
+        InvoiceReceipt,
+        Invoice = 0,
+        Reimbursement = 3
+    }
+
+    /// <summary>
+    /// Conditions of the GL format lines of group 0 (BCGLFormatSub.Condition).
+    /// </summary>
+    public enum GLPostingFormatLineCondition
+    {
+        BeforeTaxAmount = 1,
+        TaxAmount = 2,
+        SumOfWTax = 3,
+        SumOfWTaxRecv = 4,
+        SumCashAmount = 5,
+        SumChqAmount = 6,
+        SumBankAmount = 7,
+        ExcessAmount2 = 8,
+        PCAmount = 9,
+        ExcessAmount1 = 10,
+        Other1 = 14,
+        Other2 = 15,
+        SumCurrentAcc = 83,
+        OCash = 90,
+        TAX = 91
+    }
+
+    /// <summary>
+    /// Conditions of the GL format lines of group 6 (BCGLFormatSub.Condition).
+    /// </summary>
+    public enum enGLCondition
+    {
+        NetTotal_Inc_Tax_ExceptTaxAmt_ZeroTaxAmt_DepositIncTax = 1,
+        TotalTaxAmount,
+        SumOfTaxDeduct,
+        PersonalTaxAmount,
+        SumOfDeposit2,
+        SumOfCashDeposit,
+        SumOfCreditAmount,
+        SumOfChequeDeposit,
+        SumOfBankInAmount,
+        NetDebtAmount,
+        NetDebtAmountAccount,
+        ChargeAmount,
+        SumOfExcessAmount1,
+        SumOfExcessAmount2,
+        SumOfOtherIncome,
+        SumOfOtherExpense,
+        TotalAmount,
+        ARCurrentAccount,
+        DepositOnly,
+        TransportAllowance,
+        SumOfProjectAmount,
+        SumOfWalletPayment,
+        SumOfProjectAmount2,
+        DepositMinusTransport,
+        DepositMinusTransport2,
+        CurrentAccount = 83,
+        DynamicAccount = 90,
+        SumOfProjectAmount3 = 91
+    }
+
+    public enum BCRefType
+    {
+        bkpy = 1
+    }
+
+    public enum BCGLSource
+    {
+        GLSourceAPDeposit = 0
+    }
+
+    public enum BCGLTransType
+    {
+        GLTransTypeAPDeposit = 1
+    }
+
+    public enum TRANS_RECEIPT_TYPE
+    {
+        AR_BANK_CHARGE = 0
+    }
+
+    public enum BANK_ENTRY_SOURCE_OPTION
+    {
+        AR_RECEIPT = 0
+    }
+
+    public enum YES_NO_VALUE
+    {
+        NO = 0
     }
     #endregion
 }

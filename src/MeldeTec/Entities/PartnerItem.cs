@@ -2,6 +2,7 @@ namespace MeldeTec;
 
 public record struct PartnerItem
 {
+    public PartnerItem() { }
     public string? Code { get; set; } = null;
     public string? Name { get; set; } = null;
     public string? Name1 { get; set; } = null;

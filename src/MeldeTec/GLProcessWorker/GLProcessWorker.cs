@@ -620,7 +620,7 @@ namespace MeldeTec
         public async Task<decimal> GetSummaryCostCreditNoteSubAsync(string strDocNo)
         {
             decimal dValue = 0.0M;
-            using (var qxdb = new QXDB())
+            using (var qxdb = new QXDB(ConnectionString, DBServerType))
             {
 
                 var dbr = await qxdb.GetDataReaderAsync(@"select sum(sumofcost) as sumcost from bccreditnotesub with (nolock) where
@@ -1908,7 +1908,7 @@ namespace MeldeTec
                                  group by DocNo,InvoiceNo
                                  order by DocNo,InvoiceNo";
             var lineItems = new List<GLDocLineItem>();
-            using QXDB qxdb = new();
+            using QXDB qxdb = new(ConnectionString, DBServerType);
             DbDataReader? dbr = await qxdb.GetDataReaderAsync(sqlSub, [("@docNo", docNo)]).ConfigureAwait(false);
             if (dbr is not null && dbr.HasRows)
             {

@@ -73,7 +73,7 @@ public class GLProcessGroup_Template : GLProcessWorker
                             string desc = QXDBRow.GetFieldValueString(ref dataReader, "MyDescription") ?? "";
                             string partnerCode = QXDBRow.GetFieldValueString(ref dataReader, "ApCode") ?? "";
                             PartnerItem partner = await BCProcess.GetApPartner(partnerCode);
-                            string personType = partner.PersonType;
+                            int personType = partner.PersonType;
                             decimal exchangeRate = QXDBRow.GetFieldValueDecimal(ref dataReader, "ExchangeRate");
                             exchangeRate = CompanyProfile.MultiCurrency && exchangeRate > 0 ? exchangeRate : 1;
 
