@@ -1,0 +1,31 @@
+// The library's example: the jobs run on a fresh sample company in the SQL Server stand-in (stubs/).
+using System.Data.Common;
+using MeldeTec;
+using QXLib;
+using SqlServerStandIn;
+
+DbProviderFactories.RegisterFactory("Microsoft.Data.SqlClient", SqlServerStandInFactory.Instance);
+string databaseFile = Path.Combine(Path.GetTempPath(), "bcprocess-example.db");
+File.Delete(databaseFile);
+string connectionString = $"Data Source={databaseFile}";
+new BCProcess().ConnectionString(connectionString).QXDBServer(QXDBServer.MsSql);
+
+using var db = new QXDB(connectionString, QXDBServer.MsSql);
+await db.ExeSQLCommandAsync(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema", "BCCompany.sql")));
+await db.ExeSQLCommandAsync(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "SampleCompany.sql")));
+CompanyProfile.Initial();
+
+await new BCProcess().Name(BCProcessName.ARProcess).DocDateRange(new DateTime(2026, 1, 1)).StartProcessAsync(null!);
+Print("AR period states (customer, period, begin, end)", "select arcode, periodno, beginamount, endamount from bcarperiodstate order by arcode, periodno");
+Print("AR balances (customer, debt, cheques on hand, credit limit left)", "select code, debtamount, chqonhand, debtlimitbal from bcar order by code");
+
+void Print(string title, string sql)
+{
+    Console.WriteLine(title);
+    var dr = db.GetDataReader(sql)!;
+    while (dr.Read())
+    {
+        Console.WriteLine("  " + string.Join("  ", Enumerable.Range(0, dr.FieldCount).Select(i => dr.IsDBNull(i) ? "-" : dr.GetValue(i) is double d ? d.ToString("N2") : dr.GetValue(i).ToString())));
+    }
+    dr.Close();
+}

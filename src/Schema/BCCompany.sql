@@ -1,0 +1,485 @@
+-- BC company database: the tables and columns the library reads and writes (SQL Server T-SQL).
+
+create table bcconfigurations (
+    roworder int identity(1,1) primary key,
+    costpoint int default 0,
+    pricepoint int default 0,
+    qtypoint int default 0,
+    amountpoint int default 0,
+    autopostgl int default 0,
+    multicurrency int default 0,
+    hcurrencycode nvarchar(25),
+    departseparate int default 0,
+    projectseparate int default 0,
+    allocateseparate int default 0,
+    jobseparate int default 0,
+    partseparate int default 0,
+    sideseparate int default 0,
+    branchseparate int default 0,
+    isexdescription int default 0,
+    inventorymethod int default 0,
+    useavgtax int default 0,
+    defaultarname int default 0,
+    defaultapname int default 0,
+    zerotaxrate int default 0,
+    excepttax int default 0,
+    creditlimitflag int default 0
+);
+
+create table bcperiod (
+    roworder int identity(1,1) primary key,
+    periodno int default 0,
+    startdate datetime,
+    stopdate datetime
+);
+
+create table bcar (
+    roworder int identity(1,1) primary key,
+    code nvarchar(25),
+    name1 nvarchar(100),
+    name2 nvarchar(100),
+    persontype int default 0,
+    accountcode nvarchar(25),
+    activestatus int default 0,
+    debtamount decimal(18,4) default 0,
+    debtlimit1 decimal(18,4) default 0,
+    debtlimitbal decimal(18,4) default 0,
+    chqonhand decimal(18,4) default 0,
+    chqreturn decimal(18,4) default 0,
+    creditonhand decimal(18,4) default 0,
+    earnestamount decimal(18,4) default 0,
+    lastcontactdate datetime,
+    lastpaydate datetime
+);
+
+create table bcap (
+    roworder int identity(1,1) primary key,
+    code nvarchar(25),
+    name1 nvarchar(100),
+    name2 nvarchar(100),
+    persontype int default 0,
+    accountcode nvarchar(25),
+    activestatus int default 0,
+    debtamount decimal(18,4) default 0,
+    chqonhand decimal(18,4) default 0,
+    chqreturn decimal(18,4) default 0,
+    earnestamount decimal(18,4) default 0
+);
+
+create table bcarperiodstate (
+    roworder int identity(1,1) primary key,
+    arcode nvarchar(25) not null,
+    periodno int default 0,
+    beginamount decimal(18,4) default 0,
+    endamount decimal(18,4) default 0,
+    debtamount decimal(18,4) default 0,
+    debitamount decimal(18,4) default 0,
+    cnamount decimal(18,4) default 0,
+    receiptamount decimal(18,4) default 0,
+    advanceamt decimal(18,4) default 0,
+    advanceretamt decimal(18,4) default 0,
+    advanceuseamt decimal(18,4) default 0
+);
+
+create table bcardebttable (
+    roworder int identity(1,1) primary key,
+    arcode nvarchar(25) not null,
+    periodno int default 0,
+    currencycode nvarchar(25),
+    debtamount decimal(18,4) default 0,
+    chqonhand decimal(18,4) default 0,
+    chqreturn decimal(18,4) default 0,
+    creditonhand decimal(18,4) default 0
+);
+
+create table bcapperiodstate (
+    roworder int identity(1,1) primary key,
+    apcode nvarchar(25) not null,
+    periodno int default 0,
+    beginamount decimal(18,4) default 0,
+    endamount decimal(18,4) default 0,
+    debtamount decimal(18,4) default 0,
+    debitamount decimal(18,4) default 0,
+    cnamount decimal(18,4) default 0,
+    paymentamount decimal(18,4) default 0,
+    advanceamt decimal(18,4) default 0,
+    advanceretamt decimal(18,4) default 0,
+    advanceuseamt decimal(18,4) default 0
+);
+
+create table bcapdebttable (
+    roworder int identity(1,1) primary key,
+    apcode nvarchar(25) not null,
+    periodno int default 0,
+    currencycode nvarchar(25),
+    debtamount decimal(18,4) default 0,
+    chqonhand decimal(18,4) default 0,
+    chqreturn decimal(18,4) default 0
+);
+
+create table bcarinvoice (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    arcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    netdebtamount decimal(18,4) default 0,
+    billbalance decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0,
+    billtype int default 0,
+    posstatus int default 0
+);
+
+create table bcarinvbalance (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    arcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    netdebtamount decimal(18,4) default 0,
+    billbalance decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0
+);
+
+create table bcarotherdebt (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    arcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    netdebtamount decimal(18,4) default 0,
+    billbalance decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0
+);
+
+create table bcdebitnote1 (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    arcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    netdebtamount decimal(18,4) default 0,
+    billbalance decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0
+);
+
+create table bccreditnote (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    arcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    netdebtamount decimal(18,4) default 0,
+    billbalance decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0,
+    ispos int default 0,
+    returnmoney int default 0
+);
+
+create table bcreceiptsub1 (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    arcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    invoiceno nvarchar(25),
+    billtype int default 0,
+    transstate int default 0,
+    payamount decimal(18,4) default 0,
+    invexchangerate decimal(18,4) default 0,
+    debtlimitreturn decimal(18,4) default 0,
+    homeamount1 decimal(18,4) default 0,
+    homeamount2 decimal(18,4) default 0,
+    exchangeprofit decimal(18,4) default 0,
+    refno nvarchar(25),
+    invcurrency nvarchar(25),
+    reftype int default 0
+);
+
+create table bcreceiptsub3 (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    arcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    invoiceno nvarchar(25),
+    billtype int default 0,
+    transstate int default 0,
+    payamount decimal(18,4) default 0,
+    invexchangerate decimal(18,4) default 0
+);
+
+create table bcrecmultiarsub (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    arcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    invoiceno nvarchar(25),
+    billtype int default 0,
+    transstate int default 0,
+    payamount decimal(18,4) default 0,
+    invexchangerate decimal(18,4) default 0
+);
+
+create table bcardepositspecial (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    arcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    netamount decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0
+);
+
+create table bcreturndepspecial (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    arcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    netamount decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0
+);
+
+create table bcreceipt2 (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    totalamount decimal(18,4) default 0,
+    billstatus int default 0
+);
+
+create table bcreceiptsub2 (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    invoiceno nvarchar(25),
+    billtype int default 0,
+    invbalance decimal(18,4) default 0
+);
+
+create table bcpaybill (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    billstatus int default 0
+);
+
+create table bcpaybillsub (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    invoiceno nvarchar(25),
+    billtype int default 0,
+    paybalance decimal(18,4) default 0
+);
+
+create table bccreditcard (
+    roworder int identity(1,1) primary key,
+    arcode nvarchar(25),
+    receivedate datetime,
+    amount decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0
+);
+
+create table bccreditpasssub (
+    roworder int identity(1,1) primary key,
+    creditroworder int default 0,
+    iscancel int default 0,
+    transstate int default 0,
+    creditamount decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0
+);
+
+create table bccreditcancelsub (
+    roworder int identity(1,1) primary key,
+    creditroworder int default 0,
+    iscancel int default 0,
+    transstate int default 0,
+    creditamount decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0
+);
+
+create table bcchqin (
+    roworder int identity(1,1) primary key,
+    chqnumber nvarchar(25),
+    arcode nvarchar(25),
+    receivedate datetime,
+    amount decimal(18,4) default 0
+);
+
+create table bcchqindepossub (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    arcode nvarchar(25),
+    docdate datetime,
+    chqamount decimal(18,4) default 0
+);
+
+create table bcchqindepo2sub (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    arcode nvarchar(25),
+    docdate datetime,
+    chqamount decimal(18,4) default 0
+);
+
+create table bcchqinpasssub (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    arcode nvarchar(25),
+    docdate datetime,
+    chqamount decimal(18,4) default 0
+);
+
+create table bcchqinretsub (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    arcode nvarchar(25),
+    docdate datetime,
+    chqamount decimal(18,4) default 0
+);
+
+create table bcchqinsalesub (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    arcode nvarchar(25),
+    docdate datetime,
+    chqamount decimal(18,4) default 0
+);
+
+create table bcchqincancelsub (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    arcode nvarchar(25),
+    docdate datetime,
+    chqamount decimal(18,4) default 0,
+    cancelstatus int default 0
+);
+
+create table bcapinvoice (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    apcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    netdebtamount decimal(18,4) default 0,
+    billbalance decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0,
+    billtype int default 0,
+    grirbillstatus int default 0
+);
+
+create table bcapinvbalance (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    apcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    netdebtamount decimal(18,4) default 0,
+    billbalance decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0
+);
+
+create table bcapotherdebt (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    apcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    netdebtamount decimal(18,4) default 0,
+    billbalance decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0
+);
+
+create table bcdebitnote2 (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    apcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    netdebtamount decimal(18,4) default 0,
+    billbalance decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0
+);
+
+create table bcstkrefund (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    apcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    netdebtamount decimal(18,4) default 0,
+    billbalance decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0,
+    billtype int default 0,
+    returnmoney int default 0
+);
+
+create table bcpaymentsub (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    apcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    invoiceno nvarchar(25),
+    billtype int default 0,
+    transstate int default 0,
+    payamount decimal(18,4) default 0,
+    invexchangerate decimal(18,4) default 0
+);
+
+create table bcpaymentsub2 (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    apcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    invoiceno nvarchar(25),
+    billtype int default 0,
+    transstate int default 0,
+    payamount decimal(18,4) default 0,
+    invexchangerate decimal(18,4) default 0
+);
+
+create table bcapdepositspecial (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    apcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    netamount decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0
+);
+
+create table bcapreturndepspecial (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    apcode nvarchar(25),
+    docdate datetime,
+    iscancel int default 0,
+    netamount decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0
+);
+
+create table bcchqout (
+    roworder int identity(1,1) primary key,
+    chqnumber nvarchar(25),
+    apcode nvarchar(25),
+    paymentdate datetime,
+    amount decimal(18,4) default 0
+);
+
+create table bcchqoutpasssub (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    apcode nvarchar(25),
+    docdate datetime,
+    chqamount decimal(18,4) default 0
+);
+
+create table bcchqoutcancelsub (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    apcode nvarchar(25),
+    docdate datetime,
+    chqamount decimal(18,4) default 0,
+    cancelstatus int default 0
+);
