@@ -15,9 +15,17 @@ await db.ExeSQLCommandAsync(File.ReadAllText(Path.Combine(AppContext.BaseDirecto
 await db.ExeSQLCommandAsync(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "SampleCompany.sql")));
 CompanyProfile.Initial();
 
+Print("Bill balances before the receipt", "select docno, billbalance from bcarinvoice order by docno");
+await new BCProcess().Name(BCProcessName.ReceiptProcessBill).ProcessMode(BCDataProcessMode.Normal).Conditions("RC2602-001").StartProcessAsync(null!);
+Print("Bill balances after receipt RC2602-001", "select docno, billbalance from bcarinvoice order by docno");
+
 await new BCProcess().Name(BCProcessName.ARProcess).DocDateRange(new DateTime(2026, 1, 1)).StartProcessAsync(null!);
 Print("AR period states (customer, period, begin, end)", "select arcode, periodno, beginamount, endamount from bcarperiodstate order by arcode, periodno");
 Print("AR balances (customer, debt, cheques on hand, credit limit left)", "select code, debtamount, chqonhand, debtlimitbal from bcar order by code");
+
+await new BCProcess().Name(BCProcessName.APProcess).DocDateRange(new DateTime(2026, 1, 1)).StartProcessAsync(null!);
+Print("AP period states (supplier, period, begin, end)", "select apcode, periodno, beginamount, endamount from bcapperiodstate order by apcode, periodno");
+Print("AP balances (supplier, debt)", "select code, debtamount from bcap order by code");
 
 void Print(string title, string sql)
 {

@@ -348,10 +348,10 @@ namespace MeldeTec
             {
                 return false;
             }
-            var anyItem = PeriodStates.Any(p => string.Compare(p.ApCode, apCode, StringComparison.OrdinalIgnoreCase) == 0 && p.PeriodNo == periodNo);
+            var anyItem = PeriodStates.Any(p => string.Compare(p.ApCode, apCode, StringComparison.OrdinalIgnoreCase) == 0 && p.PeriodNo <= periodNo);
             if (anyItem)
             {
-                item = PeriodStates.FirstOrDefault(p => string.Compare(p.ApCode, apCode, StringComparison.OrdinalIgnoreCase) == 0 && p.PeriodNo == periodNo);
+                item = PeriodStates.LastOrDefault(p => string.Compare(p.ApCode, apCode, StringComparison.OrdinalIgnoreCase) == 0 && p.PeriodNo <= periodNo);
                 return true;
             }
             return false;
@@ -364,7 +364,7 @@ namespace MeldeTec
                 return 0;
             }
             int targetPeriodNo = periodNo + offset;
-            var endBalanceItem = EndBalances.FirstOrDefault(e => string.Compare(e.ApCode, apCode, StringComparison.OrdinalIgnoreCase) == 0 && e.PeriodNo == targetPeriodNo);
+            var endBalanceItem = EndBalances.FirstOrDefault(e => string.Compare(e.ApCode, apCode, StringComparison.OrdinalIgnoreCase) == 0 && e.PeriodNo <= targetPeriodNo);
             if (endBalanceItem != null)
             {
                 return endBalanceItem.EndAmount;
