@@ -130,9 +130,9 @@ namespace MeldeTec
 
 			var processParameter = GLProcessFactory.CreateGLDocProcessParameter(_processParameter.GLDocumentName);
 
-			if (_processParameter == null)
+			if (processParameter == null)
 			{
-				throw new ArgumentNullException(nameof(_processParameter));
+				throw new ArgumentNullException(nameof(processParameter));
 			}
 
 			await StartProcessAsync(param =>
@@ -374,7 +374,7 @@ namespace MeldeTec
 		public DateTime? StartDocDate { get; set; }
 		public DateTime? StopDocDate { get; set; }
 		public int GLGroup { get; set; } = 0;
-		public int Source { get; set; }
+		public int Source { get; set; } = -1;
 		public string ExtFilter { get; set; } = "";
 		public bool DisplayMode = false;
 		public bool IsReProcess = false;

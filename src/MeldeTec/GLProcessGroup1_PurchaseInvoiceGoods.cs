@@ -492,7 +492,7 @@ public class GLProcessGroup1_PurchaseInvoiceGoods : GLProcessWorker
                     try
                     {
                         dbGL.BeginTransaction();
-                        await dbGL.ExeSQLCommandAsync(tmpQuery, null);
+                        await dbGL.ExeSQLCommandAsync(tmpQuery, cmdParameter);
                         dbGL.Commit();
                     }
                     catch (Exception lnErr)

@@ -292,7 +292,7 @@ namespace MeldeTec
                     try
                     {
                         db.BeginTransaction();
-                        await db.ExeSQLCommandAsync(sqlUpdateFull, null);
+                        await db.ExeSQLCommandAsync(sqlUpdateFull, paras);
                         db.Commit();
                     }
                     catch (Exception ex)

@@ -364,7 +364,40 @@ create table bcapinvoice (
     billbalance decimal(18,4) default 0,
     exchangerate decimal(18,4) default 0,
     billtype int default 0,
-    grirbillstatus int default 0
+    grirbillstatus int default 0,
+    glformat nvarchar(25),
+    gltransdata int default 0,
+    ispostgl int default 0,
+    currencycode nvarchar(25),
+    departcode nvarchar(25),
+    projectcode nvarchar(25),
+    allocatecode nvarchar(25),
+    jobno nvarchar(25),
+    mydescription nvarchar(1500),
+    taxtype int default 0,
+    taxrate decimal(18,4) default 0,
+    taxno nvarchar(25),
+    taxamount decimal(18,4) default 0,
+    avgtaxrate decimal(18,4) default 0,
+    avgtaxamount decimal(18,4) default 0,
+    beforetaxamount decimal(18,4) default 0,
+    excepttaxamount decimal(18,4) default 0,
+    zerotaxamount decimal(18,4) default 0,
+    depositinctax int default 0,
+    discountamount decimal(18,4) default 0,
+    sumofitemamount decimal(18,4) default 0,
+    sumofdeposit1 decimal(18,4) default 0,
+    sumofdeposit2 decimal(18,4) default 0,
+    sumofwtax decimal(18,4) default 0,
+    sumcashamount decimal(18,4) default 0,
+    sumchqamount decimal(18,4) default 0,
+    sumbankamount decimal(18,4) default 0,
+    excessamount1 decimal(18,4) default 0,
+    excessamount2 decimal(18,4) default 0,
+    otherincome decimal(18,4) default 0,
+    otherexpense decimal(18,4) default 0,
+    pettycashamount decimal(18,4) default 0,
+    exchangeprofit decimal(18,4) default 0
 );
 
 create table bcapinvbalance (
@@ -423,7 +456,9 @@ create table bcpaymentsub (
     billtype int default 0,
     transstate int default 0,
     payamount decimal(18,4) default 0,
-    invexchangerate decimal(18,4) default 0
+    invexchangerate decimal(18,4) default 0,
+    homeamount1 decimal(18,4) default 0,
+    homeamount2 decimal(18,4) default 0
 );
 
 create table bcpaymentsub2 (
@@ -482,4 +517,293 @@ create table bcchqoutcancelsub (
     docdate datetime,
     chqamount decimal(18,4) default 0,
     cancelstatus int default 0
+);
+
+create table bcchartofaccount (
+    roworder int identity(1,1) primary key,
+    code nvarchar(25),
+    name1 nvarchar(100),
+    name2 nvarchar(100),
+    accountgroup int default 0,
+    departseparate int default 0,
+    projectseparate int default 0,
+    allocateseparate int default 0,
+    jobseparate int default 0,
+    partseparate int default 0,
+    sideseparate int default 0,
+    branchseparate int default 0,
+    isglaccess int default 0
+);
+
+create table bcglformat (
+    roworder int identity(1,1) primary key,
+    code nvarchar(25),
+    name nvarchar(100),
+    formatgroup int default 0,
+    glbookcode nvarchar(25),
+    gldescription nvarchar(1500),
+    isdefault int default 0
+);
+
+create table bcglformatsub (
+    roworder int identity(1,1) primary key,
+    code nvarchar(25),
+    linenumber int default 0,
+    accountcode nvarchar(25),
+    isdebit int default 0,
+    condition int default 0
+);
+
+create table bctrans (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    bookcode nvarchar(25),
+    docdate datetime,
+    mydescription nvarchar(1500),
+    mydescription1 nvarchar(1500),
+    mydescription2 nvarchar(1500),
+    mydescription3 nvarchar(1500),
+    fcurrency nvarchar(25),
+    amount decimal(18,4) default 0,
+    famount decimal(18,4) default 0,
+    fexchangerate decimal(18,4) default 0,
+    source int default 0,
+    transtype int default 0,
+    createdatetime datetime
+);
+
+create table bctranssub (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    bookcode nvarchar(25),
+    docdate datetime,
+    source int default 0,
+    linenumber int default 0,
+    accountcode nvarchar(25),
+    debit decimal(18,4) default 0,
+    credit decimal(18,4) default 0,
+    fdebit decimal(18,4) default 0,
+    fcredit decimal(18,4) default 0,
+    departcode nvarchar(25),
+    projectcode nvarchar(25),
+    allocatecode nvarchar(25),
+    partcode nvarchar(25),
+    sidecode nvarchar(25),
+    jobcode nvarchar(25),
+    branchcode nvarchar(25),
+    participant nvarchar(25),
+    participantname nvarchar(100)
+);
+
+create table bcglchq (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    source int default 0
+);
+
+create table bcbankbook (
+    roworder int identity(1,1) primary key,
+    bookno nvarchar(25),
+    accountcode nvarchar(25),
+    iscancel int default 0
+);
+
+create table bcsalebranch (
+    roworder int identity(1,1) primary key,
+    code nvarchar(25),
+    accountcode nvarchar(25)
+);
+
+create table bcitemaccgroup (
+    roworder int identity(1,1) primary key,
+    code nvarchar(25),
+    itemaccount decimal(18,4) default 0,
+    revenueaccount decimal(18,4) default 0,
+    costaccount decimal(18,4) default 0,
+    premiumaccount decimal(18,4) default 0,
+    advertisingaccount decimal(18,4) default 0,
+    rewardaccount decimal(18,4) default 0,
+    brokenaccount decimal(18,4) default 0,
+    inaccount decimal(18,4) default 0,
+    outaccount decimal(18,4) default 0,
+    revenuegroup decimal(18,4) default 0
+);
+
+create table bcitem (
+    roworder int identity(1,1) primary key,
+    code nvarchar(25),
+    accgroupcode nvarchar(25),
+    excepttax int default 0
+);
+
+create table bcpaymoney (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    refno nvarchar(25),
+    bookcode nvarchar(25),
+    docdate datetime,
+    paymenttype int default 0,
+    isdebit int default 0,
+    payamount decimal(18,4) default 0,
+    homeamount decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0,
+    savefrom int default 0,
+    transtype int default 0,
+    apcode nvarchar(25)
+);
+
+create table bcrecmoney (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    refno nvarchar(25),
+    bookcode nvarchar(25),
+    docdate datetime,
+    paymenttype int default 0,
+    isdebit int default 0,
+    payamount decimal(18,4) default 0,
+    homeamount decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0,
+    savefrom int default 0,
+    transtype int default 0,
+    arcode nvarchar(25),
+    customercode nvarchar(25),
+    customername nvarchar(100),
+    currentaccbranch nvarchar(25),
+    credittype nvarchar(25)
+);
+
+create table bcapinvoicesub (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    itemcode nvarchar(25),
+    transstate int default 0,
+    iscancel int default 0,
+    departcode nvarchar(25),
+    projectcode nvarchar(25),
+    allocatecode nvarchar(25),
+    jobno nvarchar(25),
+    jobcode nvarchar(25),
+    partcode nvarchar(25),
+    sidecode nvarchar(25),
+    branchcode nvarchar(25),
+    excepttax int default 0,
+    amount decimal(18,4) default 0,
+    netamount decimal(18,4) default 0,
+    homeamount decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0,
+    sumofcost decimal(18,4) default 0
+);
+
+create table bcirsub (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    itemcode nvarchar(25),
+    transstate int default 0,
+    departcode nvarchar(25),
+    projectcode nvarchar(25),
+    allocatecode nvarchar(25),
+    jobno nvarchar(25),
+    jobcode nvarchar(25),
+    partcode nvarchar(25),
+    sidecode nvarchar(25),
+    branchcode nvarchar(25),
+    excepttax int default 0,
+    amount decimal(18,4) default 0,
+    netamount decimal(18,4) default 0,
+    homeamount decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0
+);
+
+create table bcarinvoicesub (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    itemcode nvarchar(25),
+    transstate int default 0,
+    iscancel int default 0,
+    departcode nvarchar(25),
+    projectcode nvarchar(25),
+    allocatecode nvarchar(25),
+    jobno nvarchar(25),
+    jobcode nvarchar(25),
+    partcode nvarchar(25),
+    sidecode nvarchar(25),
+    branchcode nvarchar(25),
+    excepttax int default 0,
+    amount decimal(18,4) default 0,
+    netamount decimal(18,4) default 0,
+    homeamount decimal(18,4) default 0,
+    exchangerate decimal(18,4) default 0,
+    sumofcost decimal(18,4) default 0
+);
+
+create table bcapdeposit (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    docdate datetime,
+    apcode nvarchar(25),
+    glformat nvarchar(25),
+    gltransdata int default 0,
+    iscancel int default 0,
+    ispostgl int default 0,
+    currencycode nvarchar(25),
+    exchangerate decimal(18,4) default 0,
+    departcode nvarchar(25),
+    projectcode nvarchar(25),
+    allocatecode nvarchar(25),
+    jobno nvarchar(25),
+    mydescription nvarchar(1500),
+    mydescription1 nvarchar(1500),
+    mydescription2 nvarchar(1500),
+    mydescription3 nvarchar(1500),
+    beforetaxamount decimal(18,4) default 0,
+    taxamount decimal(18,4) default 0,
+    avgtaxamount decimal(18,4) default 0,
+    netamount decimal(18,4) default 0,
+    sumofwtax decimal(18,4) default 0,
+    sumcashamount decimal(18,4) default 0,
+    sumchqamount decimal(18,4) default 0,
+    sumbankamount decimal(18,4) default 0,
+    sumcurrentacc decimal(18,4) default 0,
+    excessamount1 decimal(18,4) default 0,
+    excessamount2 decimal(18,4) default 0,
+    pettycashamount decimal(18,4) default 0,
+    otherincome decimal(18,4) default 0,
+    otherexpense decimal(18,4) default 0
+);
+
+create table bcpayment (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    docdate datetime,
+    apcode nvarchar(25),
+    glformat nvarchar(25),
+    gltransdata int default 0,
+    iscancel int default 0,
+    ispostgl int default 0,
+    currencycode nvarchar(25),
+    exchangerate decimal(18,4) default 0,
+    departcode nvarchar(25),
+    projectcode nvarchar(25),
+    allocatecode nvarchar(25),
+    jobno nvarchar(25),
+    mydescription nvarchar(1500),
+    sumhomeamount1 decimal(18,4) default 0,
+    taxamount decimal(18,4) default 0,
+    avgtaxrate decimal(18,4) default 0,
+    avgtaxamount decimal(18,4) default 0,
+    netamount decimal(18,4) default 0,
+    sumofdeposit2 decimal(18,4) default 0,
+    sumofearnest decimal(18,4) default 0,
+    sumofwtax decimal(18,4) default 0,
+    discountamount decimal(18,4) default 0,
+    sumcashamount decimal(18,4) default 0,
+    sumchqamount decimal(18,4) default 0,
+    sumbankamount decimal(18,4) default 0,
+    excessamount1 decimal(18,4) default 0,
+    excessamount2 decimal(18,4) default 0,
+    otherincome decimal(18,4) default 0,
+    otherexpense decimal(18,4) default 0,
+    pettycashamount decimal(18,4) default 0,
+    exchangeprofit decimal(18,4) default 0,
+    sumcurrentacc decimal(18,4) default 0
 );

@@ -182,7 +182,7 @@ namespace MeldeTec
             else if (!string.IsNullOrEmpty(DocProcessParameter.StopDocNo))
             {
                 conditionList.Add($"{columnName} between @StartDocNo and @StopDocNo");
-                parameters.Add(("StartDocNo", DocProcessParameter.DocNo));
+                parameters.Add(("StartDocNo", DocProcessParameter.StartDocNo));
                 parameters.Add(("StopDocNo", DocProcessParameter.StopDocNo));
                 return true;
             }

@@ -1,0 +1,112 @@
+using MeldeTec;
+
+namespace MeldeTec.Tests;
+
+public class GLProcessAPTests
+{
+    // Supplier AP01 (account 2110-01); bank book BB-01 posts to 1120; branch BR1's current account is 1190.
+    // Item IT1 is in account group G1, whose item account is 1140. One format per group; condition numbers are the group's own.
+    private const string Data = @"
+        update bcconfigurations set costpoint = 2;
+        insert into bcap (code, name1, name2, accountcode, activestatus) values ('AP01', 'Gamma', 'Gamma Ltd', '2110-01', 1);
+        insert into bcbankbook (bookno, accountcode) values ('BB-01', '1120');
+        insert into bcsalebranch (code, accountcode) values ('BR1', '1190');
+        insert into bcitem (code, accgroupcode) values ('IT1', 'G1');
+        insert into bcitemaccgroup (code, itemaccount) values ('G1', '1140');
+        insert into bcglformat (code, formatgroup, glbookcode, gldescription) values ('DP', 0, 'JV', 'Deposit &AP_CODE& &BILLDESC&');
+        insert into bcglformatsub (code, linenumber, accountcode, isdebit, condition) values
+            ('DP', 1, '1150', 0, 1), ('DP', 2, '1160', 0, 2), ('DP', 3, '1110', 1, 5), ('DP', 4, '', 1, 7);
+        insert into bcglformat (code, formatgroup, glbookcode, gldescription) values ('PI', 1, 'PJ', 'Purchase &AP_NAME&');
+        insert into bcglformatsub (code, linenumber, accountcode, isdebit, condition) values
+            ('PI', 1, '', 0, 15), ('PI', 2, '1160', 0, 2), ('PI', 3, '', 1, 10);
+        insert into bcglformat (code, formatgroup, glbookcode, gldescription) values ('PS', 2, 'PJ', 'Service &AP_CODE&');
+        insert into bcglformatsub (code, linenumber, accountcode, isdebit, condition) values
+            ('PS', 1, '', 0, 2), ('PS', 2, '1160', 0, 3), ('PS', 3, '', 1, 11);
+        insert into bcglformat (code, formatgroup, glbookcode, gldescription) values ('PV', 9, 'PV', 'Payment &AP_CODE&');
+        insert into bcglformatsub (code, linenumber, accountcode, isdebit, condition) values
+            ('PV', 1, '', 0, 2), ('PV', 2, '1110', 1, 7), ('PV', 3, '', 1, 9), ('PV', 4, '', 1, 83), ('PV', 5, '5990', 0, 90), ('PV', 6, '4990', 1, 91);
+        insert into bcapdeposit (docno, docdate, apcode, glformat, mydescription, beforetaxamount, taxamount, sumcashamount, sumbankamount)
+            values ('DP1', '2026-01-05', 'AP01', 'DP', 'advance', 100, 7, 57, 50);
+        insert into bcpaymoney (docno, refno, paymenttype, savefrom, payamount, apcode) values ('DP1', 'BB-01', 3, 0, 50, 'AP01');
+        insert into bcapinvoice (docno, docdate, apcode, glformat, grirbillstatus, taxamount, netdebtamount) values ('PI1', '2026-01-10', 'AP01', 'PI', 0, 70, 1070);
+        insert into bcapinvoicesub (docno, itemcode, amount, netamount, homeamount) values ('PI1', 'IT1', 1000, 1000, 1000);
+        insert into bcapinvoice (docno, docdate, apcode, glformat, grirbillstatus, taxamount, netdebtamount) values ('PS1', '2026-01-11', 'AP01', 'PS', 0, 14, 214);
+        insert into bcapinvoicesub (docno, itemcode, amount, netamount, homeamount) values ('PS1', 'IT1', 200, 200, 200);
+        insert into bcpayment (docno, docdate, apcode, glformat, sumhomeamount1, sumcashamount, sumbankamount, sumcurrentacc)
+            values ('PV1', '2026-01-20', 'AP01', 'PV', 1000.4, 500, 300, 200);
+        insert into bcpaymoney (docno, refno, paymenttype, savefrom, payamount, apcode) values ('PV1', 'BB-01', 3, 2, 300, 'AP01');
+        insert into bcrecmoney (docno, paymenttype, currentaccbranch) values ('PV1', 9, 'BR1');";
+
+    internal static async Task PostAsync(int group, Func<GLProcess, GLProcess> choose)
+    {
+        var process = new GLProcess();
+        await process.IntitailAsync();
+        await choose(process.GLGroup(group)).StartProcessAsync(null);
+    }
+
+    internal static List<string> Voucher(string docNo) =>
+        TestDatabase.Query($"select accountcode, debit, credit from bctranssub where docno = '{docNo}' order by linenumber");
+
+    [Fact]
+    public async Task Group0_APDeposit_PostsAmountsAndBankBook()
+    {
+        TestDatabase.Create(Data);
+        await PostAsync(0, p => p.Documents("DP1"));
+
+        Assert.Equal(["1150:100:0", "1160:7:0", "1110:0:57", "1120:0:50"], Voucher("DP1"));
+        Assert.Equal(["DP1:JV:Deposit AP01 advance :107:0:1"], TestDatabase.Query("select docno, bookcode, mydescription, amount, source, transtype from bctrans"));
+    }
+
+    [Fact]
+    public async Task Group1_PurchaseInvoiceGoods_PostsItemAccountTaxAndSupplier()
+    {
+        TestDatabase.Create(Data);
+        await PostAsync(1, p => p.Documents("PI1"));
+
+        Assert.Equal(["1140:1000:0", "1160:70:0", "2110-01:0:1070"], Voucher("PI1"));
+        Assert.Equal(["PJ:Purchase Gamma Ltd :2"], TestDatabase.Query("select bookcode, mydescription, source from bctrans where docno = 'PI1'"));
+    }
+
+    [Fact]
+    public async Task Group2_PurchaseInvoiceService_PostsItemAccountTaxAndSupplier()
+    {
+        TestDatabase.Create(Data);
+        await PostAsync(2, p => p.Documents("PS1"));
+
+        Assert.Equal(["1140:200:0", "1160:14:0", "2110-01:0:214"], Voucher("PS1"));
+    }
+
+    [Fact]
+    public async Task Group9_APPayment_PostsCashBankCurrentAccountAndRounding()
+    {
+        TestDatabase.Create(Data);
+        await PostAsync(9, p => p.DocDateRange(new DateTime(2026, 1, 1), new DateTime(2026, 1, 31)));
+
+        // debits 1000.40 against credits 500 + 300 + 200: the 0.40 goes to the rounding line's account
+        Assert.Equal(["2110-01:1000.4:0", "1110:0:500", "1120:0:300", "1190:0:200", "5990:0:0.4"], Voucher("PV1"));
+    }
+
+    [Fact]
+    public async Task GLRules_SecondRunReplaces_AutoPostMarks_RangeAndNameFindTheDocument()
+    {
+        TestDatabase.Create(Data + "update bcconfigurations set autopostgl = 1;");
+        await PostAsync(1, p => p.DocumentRange("PI1", "PI1"));
+        Assert.Equal(3, Voucher("PI1").Count);
+        await PostAsync(1, p => p.DocDateRange(new DateTime(2026, 1, 10), new DateTime(2026, 1, 10)));
+        Assert.Equal(3, Voucher("PI1").Count);
+        Assert.Single(TestDatabase.Query("select docno from bctrans"));
+        Assert.Equal(["PI1:1", "PS1:0"], TestDatabase.Query("select docno, ispostgl from bcapinvoice order by docno"));
+
+        TestDatabase.Execute("delete from bctranssub");
+        await new GLProcess().StartProcessByNameAsync(p => { p.GLDocumentName = GLProcess.PurchaseInvoice; p.DocNo = "PI1"; });
+        Assert.Equal(["1140:1000:0", "1160:70:0", "2110-01:0:1070"], Voucher("PI1"));
+    }
+
+    [Fact]
+    public async Task GLRules_UnknownNameAndPostingBeforeIntitail_Throw()
+    {
+        TestDatabase.Create(Data);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => new GLProcess().GLGroup(1).Documents("PI1").StartProcessAsync(null));
+        await Assert.ThrowsAsync<ArgumentNullException>(() => new GLProcess().StartProcessByNameAsync(p => p.GLDocumentName = "Unknown"));
+    }
+}
