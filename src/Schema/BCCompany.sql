@@ -127,7 +127,42 @@ create table bcarinvoice (
     billbalance decimal(18,4) default 0,
     exchangerate decimal(18,4) default 0,
     billtype int default 0,
-    posstatus int default 0
+    posstatus int default 0,
+    glformat nvarchar(25),
+    gltransdata int default 0,
+    ispostgl int default 0,
+    currencycode nvarchar(25),
+    departcode nvarchar(25),
+    projectcode nvarchar(25),
+    allocatecode nvarchar(25),
+    jobno nvarchar(25),
+    mydescription nvarchar(1500),
+    taxtype int default 0,
+    taxrate decimal(18,4) default 0,
+    taxno nvarchar(25),
+    taxamount decimal(18,4) default 0,
+    beforetaxamount decimal(18,4) default 0,
+    excepttaxamount decimal(18,4) default 0,
+    zerotaxamount decimal(18,4) default 0,
+    depositinctax int default 0,
+    discountamount decimal(18,4) default 0,
+    afterdiscount decimal(18,4) default 0,
+    sumofitemamount decimal(18,4) default 0,
+    sumofdeposit1 decimal(18,4) default 0,
+    sumofdeposit2 decimal(18,4) default 0,
+    sumofwtax decimal(18,4) default 0,
+    sumofpincometax decimal(18,4) default 0,
+    sumcashamount decimal(18,4) default 0,
+    sumcreditamount decimal(18,4) default 0,
+    chargeamount decimal(18,4) default 0,
+    sumchqamount decimal(18,4) default 0,
+    sumbankamount decimal(18,4) default 0,
+    sumcurrentacc decimal(18,4) default 0,
+    totaltransport decimal(18,4) default 0,
+    excessamount1 decimal(18,4) default 0,
+    excessamount2 decimal(18,4) default 0,
+    otherincome decimal(18,4) default 0,
+    otherexpense decimal(18,4) default 0
 );
 
 create table bcarinvbalance (
@@ -229,7 +264,29 @@ create table bcardepositspecial (
     docdate datetime,
     iscancel int default 0,
     netamount decimal(18,4) default 0,
-    exchangerate decimal(18,4) default 0
+    exchangerate decimal(18,4) default 0,
+    glformat nvarchar(25),
+    gltransdata int default 0,
+    ispostgl int default 0,
+    currencycode nvarchar(25),
+    departcode nvarchar(25),
+    projectcode nvarchar(25),
+    allocatecode nvarchar(25),
+    jobno nvarchar(25),
+    mydescription nvarchar(1500),
+    beforetaxamount decimal(18,4) default 0,
+    taxamount decimal(18,4) default 0,
+    sumofwtax decimal(18,4) default 0,
+    sumcashamount decimal(18,4) default 0,
+    sumcreditamount decimal(18,4) default 0,
+    chargeamount decimal(18,4) default 0,
+    sumchqamount decimal(18,4) default 0,
+    sumbankamount decimal(18,4) default 0,
+    sumcurrentacc decimal(18,4) default 0,
+    excessamount1 decimal(18,4) default 0,
+    excessamount2 decimal(18,4) default 0,
+    otherincome decimal(18,4) default 0,
+    otherexpense decimal(18,4) default 0
 );
 
 create table bcreturndepspecial (
@@ -669,7 +726,9 @@ create table bcrecmoney (
     customercode nvarchar(25),
     customername nvarchar(100),
     currentaccbranch nvarchar(25),
-    credittype nvarchar(25)
+    credittype nvarchar(25),
+    departcode nvarchar(25),
+    projectcode nvarchar(25)
 );
 
 create table bcapinvoicesub (
@@ -806,4 +865,76 @@ create table bcpayment (
     pettycashamount decimal(18,4) default 0,
     exchangeprofit decimal(18,4) default 0,
     sumcurrentacc decimal(18,4) default 0
+);
+
+create table bcwallettype (
+    roworder int identity(1,1) primary key,
+    code nvarchar(25),
+    accountcode nvarchar(25),
+    credittype nvarchar(25)
+);
+
+create table bcardeposit (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    docdate datetime,
+    arcode nvarchar(25),
+    glformat nvarchar(25),
+    gltransdata int default 0,
+    iscancel int default 0,
+    ispostgl int default 0,
+    currencycode nvarchar(25),
+    exchangerate decimal(18,4) default 0,
+    departcode nvarchar(25),
+    projectcode nvarchar(25),
+    allocatecode nvarchar(25),
+    jobno nvarchar(25),
+    mydescription nvarchar(1500),
+    beforetaxamount decimal(18,4) default 0,
+    taxamount decimal(18,4) default 0,
+    sumofwtax decimal(18,4) default 0,
+    sumcashamount decimal(18,4) default 0,
+    sumcreditamount decimal(18,4) default 0,
+    chargeamount decimal(18,4) default 0,
+    sumchqamount decimal(18,4) default 0,
+    sumbankamount decimal(18,4) default 0,
+    sumcurrentacc decimal(18,4) default 0,
+    excessamount1 decimal(18,4) default 0,
+    excessamount2 decimal(18,4) default 0,
+    otherincome decimal(18,4) default 0,
+    otherexpense decimal(18,4) default 0
+);
+
+create table bcreceipt1 (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    docdate datetime,
+    arcode nvarchar(25),
+    glformat nvarchar(25),
+    gltransdata int default 0,
+    iscancel int default 0,
+    ispostgl int default 0,
+    currencycode nvarchar(25),
+    exchangerate decimal(18,4) default 0,
+    departcode nvarchar(25),
+    projectcode nvarchar(25),
+    allocatecode nvarchar(25),
+    jobno nvarchar(25),
+    mydescription nvarchar(1500),
+    sumhomeamount1 decimal(18,4) default 0,
+    taxamount decimal(18,4) default 0,
+    sumofwtax decimal(18,4) default 0,
+    sumofpincometax decimal(18,4) default 0,
+    discountamount decimal(18,4) default 0,
+    sumcashamount decimal(18,4) default 0,
+    sumchqamount decimal(18,4) default 0,
+    sumbankamount decimal(18,4) default 0,
+    sumcreditamount decimal(18,4) default 0,
+    chargeamount decimal(18,4) default 0,
+    sumcurrentacc decimal(18,4) default 0,
+    excessamount1 decimal(18,4) default 0,
+    excessamount2 decimal(18,4) default 0,
+    otherincome decimal(18,4) default 0,
+    otherexpense decimal(18,4) default 0,
+    exchangeprofit decimal(18,4) default 0
 );

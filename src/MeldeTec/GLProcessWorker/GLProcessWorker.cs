@@ -274,11 +274,11 @@ namespace MeldeTec
             {
                 if (crLine.IsDebit == 0)
                 {
-                    creditAmount = 0.0m;
+                    debitAmount = 0.0m;
                 }
                 else
                 {
-                    debitAmount = 0.0m;
+                    creditAmount = 0.0m;
                 }
             }
 

@@ -1,0 +1,83 @@
+using MeldeTec;
+using static MeldeTec.Tests.GLProcessAPTests;
+
+namespace MeldeTec.Tests;
+
+public class GLProcessARTests
+{
+    // Customer AR01 (account 1130-01); bank book BB-01 posts to 1120; wallet type W1 to 2190; item IT2's account group G2 to 4100.
+    private const string Data = @"
+        insert into bcar (code, name1, name2, accountcode, activestatus) values ('AR01', 'Alpha', 'Alpha Co', '1130-01', 1);
+        insert into bcbankbook (bookno, accountcode) values ('BB-01', '1120');
+        insert into bcwallettype (code, accountcode) values ('W1', '2190');
+        insert into bcitem (code, accgroupcode) values ('IT2', 'G2');
+        insert into bcitemaccgroup (code, itemaccount) values ('G2', '4100');
+        insert into bcglformat (code, glbookcode, gldescription) values ('RD', 'RV', 'Deposit &AR_NAME&');
+        insert into bcglformatsub (code, linenumber, accountcode, isdebit, condition) values
+            ('RD', 1, '1110', 0, 4), ('RD', 2, '', 0, 7), ('RD', 3, '', 0, 31), ('RD', 4, '2180', 1, 1), ('RD', 5, '2150', 1, 2);
+        insert into bcglformat (code, glbookcode, gldescription) values ('AD', 'RV', 'Advance &AR_CODE&');
+        insert into bcglformatsub (code, linenumber, accountcode, isdebit, condition) values ('AD', 1, '1110', 0, 4), ('AD', 2, '2185', 1, 1);
+        insert into bcglformat (code, glbookcode, gldescription) values ('SI', 'SV', 'Sale &AR_CODE&');
+        insert into bcglformatsub (code, linenumber, accountcode, isdebit, condition) values ('SI', 1, '', 0, 11), ('SI', 2, '', 1, 18), ('SI', 3, '2150', 1, 2);
+        insert into bcglformat (code, glbookcode, gldescription) values ('RC', 'RV', 'Receipt &AR_CODE&');
+        insert into bcglformatsub (code, linenumber, accountcode, isdebit, condition) values
+            ('RC', 1, '', 1, 2), ('RC', 2, '1110', 0, 6), ('RC', 3, '', 0, 8), ('RC', 4, '5990', 0, 90), ('RC', 5, '4990', 1, 91);
+        insert into bcardeposit (docno, docdate, arcode, glformat, beforetaxamount, taxamount, sumcashamount, sumbankamount)
+            values ('DEP1', '2026-01-05', 'AR01', 'RD', 187, 13, 100, 60);
+        insert into bcrecmoney (docno, refno, paymenttype, savefrom, payamount, arcode) values ('DEP1', 'BB-01', 3, 0, 60, 'AR01');
+        insert into bcrecmoney (docno, paymenttype, savefrom, credittype, payamount, homeamount) values ('DEP1', 12, 0, 'W1', 40, 40);
+        insert into bcardepositspecial (docno, docdate, arcode, glformat, beforetaxamount, sumcashamount) values ('ADV1', '2026-01-06', 'AR01', 'AD', 500, 500);
+        insert into bcarinvoice (docno, docdate, arcode, glformat, billtype, taxtype, taxno, taxrate, taxamount, netdebtamount)
+            values ('SI1', '2026-01-07', 'AR01', 'SI', 1, 1, 'T1', 7, 70, 1070);
+        insert into bcarinvoicesub (docno, itemcode, amount, netamount, homeamount, exchangerate) values ('SI1', 'IT2', 1070, 1070, 1070, 1);
+        insert into bcreceipt1 (docno, docdate, arcode, glformat, sumhomeamount1, sumcashamount, sumbankamount)
+            values ('RC1', '2026-01-08', 'AR01', 'RC', 500.3, 300, 200);
+        insert into bcrecmoney (docno, refno, paymenttype, savefrom, payamount, arcode) values ('RC1', 'BB-01', 3, 0, 200, 'AR01');";
+
+    [Fact]
+    public async Task Group5_ARDeposit_PostsCashBankWalletAndDeposit_UnderSource5_OnEveryRun()
+    {
+        TestDatabase.Create(Data);
+        var process = new GLProcess();
+        await process.IntitailAsync();
+        await process.GLGroup(5).Documents("DEP1").StartProcessAsync(null);
+        await process.GLGroup(5).Documents("DEP1").StartProcessAsync(null);
+
+        Assert.Equal(["1110:100:0", "1120:60:0", "2190:40:0", "2180:0:187", "2150:0:13"], Voucher("DEP1"));
+        Assert.Equal(["5:Deposit Alpha "], TestDatabase.Query("select source, mydescription from bctrans"));
+    }
+
+    [Fact]
+    public async Task Group40_ARAdvanceDeposit_ByName_PostsUnderSource38()
+    {
+        TestDatabase.Create(Data);
+        var process = new GLProcess();
+        await process.IntitailAsync();
+        await process.StartProcessByNameAsync(p => { p.GLDocumentName = GLProcess.ARAdvanceDeposit; p.DocNo = "ADV1"; });
+
+        Assert.Equal(["1110:500:0", "2185:0:500"], Voucher("ADV1"));
+        Assert.Equal(["38"], TestDatabase.Query("select source from bctrans"));
+    }
+
+    [Fact]
+    public async Task Group6_SaleInvoice_PostsCustomerAccountItemRevenueAndTax()
+    {
+        TestDatabase.Create(Data);
+        await PostAsync(6, p => p.Documents("SI1"));
+
+        // the item line of 1070 includes 7% tax: 1070 * 7 / 107 = 70, so revenue 1000
+        Assert.Equal(["1130-01:1070:0", "4100:0:1000", "2150:0:70"], Voucher("SI1"));
+    }
+
+    [Fact]
+    public async Task Group10_ARReceipt_ByName_PostsCustomerCashBankAndRounding()
+    {
+        TestDatabase.Create(Data);
+        var process = new GLProcess();
+        await process.IntitailAsync();
+        await process.StartProcessByNameAsync(p => { p.GLDocumentName = GLProcess.ARReceipt; p.DocNo = "RC1"; });
+
+        // credits 500.30 against debits 300 + 200: the rounding line debits the 0.30
+        Assert.Equal(["1130-01:0:500.3", "1110:300:0", "1120:200:0", "4990:0.3:0"], Voucher("RC1"));
+    }
+}
