@@ -27,6 +27,16 @@ await new BCProcess().Name(BCProcessName.APProcess).DocDateRange(new DateTime(20
 Print("AP period states (supplier, period, begin, end)", "select apcode, periodno, beginamount, endamount from bcapperiodstate order by apcode, periodno");
 Print("AP balances (supplier, debt)", "select code, debtamount from bcap order by code");
 
+var gl = new GLProcess();
+await gl.IntitailAsync();
+foreach (var (group, docNo) in new[] { (0, "DP2601-001"), (1, "PI2601-001"), (2, "PI2603-001"), (9, "PV2602-001"), (5, "DE2601-001"), (6, "IV2601-001"), (10, "RC2602-001") })
+{
+    await gl.GLGroup(group).Documents(docNo).StartProcessAsync(null);
+}
+await gl.StartProcessByNameAsync(p => { p.GLDocumentName = GLProcess.ARAdvanceDeposit; p.DocNo = "AV2601-001"; });
+Print("GL vouchers (document, description)", "select docno, mydescription from bctrans order by docno");
+Print("GL voucher lines (document, account, debit, credit)", "select docno, accountcode, debit, credit from bctranssub order by docno, linenumber");
+
 void Print(string title, string sql)
 {
     Console.WriteLine(title);
