@@ -43,7 +43,7 @@ public class BuildersTests
     public async Task QXMakeSQL_ColumnAddedTwice_KeepsTheLastValue()
     {
         TestDatabase.Create("insert into bcar (code, name1) values ('AR01', 'Old');");
-        using (var db = new QXDB(new QXConfigFile().GetConfigValue<string>("ConnectionString")!, QXDBServer.MsSql))
+        using (var db = TestDatabase.Open())
         {
             var table = db.GetMakeSQL("bcar");
             table.Add("name1", "First");

@@ -24,7 +24,6 @@ internal static class TestDatabase
         DbProviderFactories.RegisterFactory("Microsoft.Data.SqlClient", SqlServerStandInFactory.Instance);
         string connectionString = $"Data Source={Path.Combine(Path.GetTempPath(), $"bc-test-{Guid.NewGuid():N}.db")}";
         new BCProcess().ConnectionString(connectionString).QXDBServer(QXDBServer.MsSql).RunningMode("");
-        new GLProcess().ConnectionString(connectionString).QXDBServer(QXDBServer.SQLServer);
         Execute(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema", "BCCompany.sql")) + Periods + data);
         CompanyProfile.Periods = [];
         CompanyProfile.Initial();
@@ -32,9 +31,14 @@ internal static class TestDatabase
         return connectionString;
     }
 
+    /// <summary>
+    /// A connection to the current test database.
+    /// </summary>
+    public static QXDB Open() => new(new QXConfigFile().GetConfigValue<string>("ConnectionString")!, QXDBServer.MsSql);
+
     public static void Execute(string sql)
     {
-        using var db = new QXDB(new QXConfigFile().GetConfigValue<string>("ConnectionString")!, QXDBServer.MsSql);
+        using var db = Open();
         db.ExeSQLCommandAsync(sql).Wait();
     }
 
@@ -43,7 +47,7 @@ internal static class TestDatabase
     /// </summary>
     public static List<string> Query(string sql)
     {
-        using var db = new QXDB(new QXConfigFile().GetConfigValue<string>("ConnectionString")!, QXDBServer.MsSql);
+        using var db = Open();
         var dr = db.GetDataReader(sql)!;
         var rows = new List<string>();
         while (dr.Read())
