@@ -429,7 +429,7 @@ namespace MeldeTec
                         try
                         {
                             db.BeginTransaction();
-                            await db.ExeSQLCommandAsync(sql2);
+                            await db.ExeSQLCommandAsync(sql2, sqlWhereList);
 
                             db.Commit();
                         }

@@ -319,7 +319,7 @@ namespace MeldeTec
                     try
                     {
                         db.BeginTransaction();
-                        await db.ExeSQLCommandAsync(sqlStr);
+                        await db.ExeSQLCommandAsync(sqlStr, dbParameters);
                         db.Commit();
                     }
                     catch (Exception ex)

@@ -75,12 +75,13 @@ public class GLProcessAPTests
     }
 
     [Fact]
-    public async Task Group2_PurchaseInvoiceService_PostsItemAccountTaxAndSupplier()
+    public async Task Group2_PurchaseInvoiceService_ByDate_PostsItemAccountTaxAndSupplier_AndAutoPostMarks()
     {
-        TestDatabase.Create(Data);
-        await PostAsync(2, p => p.Documents("PS1"));
+        TestDatabase.Create(Data + "update bcconfigurations set autopostgl = 1;");
+        await PostAsync(2, p => p.DocDateRange(new DateTime(2026, 1, 11), new DateTime(2026, 1, 11)));
 
         Assert.Equal(["1140:200:0", "1160:14:0", "2110-01:0:214"], Voucher("PS1"));
+        Assert.Equal(["PI1:0", "PS1:1"], TestDatabase.Query("select docno, ispostgl from bcapinvoice order by docno"));
     }
 
     [Fact]

@@ -5,6 +5,8 @@ namespace MeldeTec.Tests;
 
 public class GLProcessARTests
 {
+    private const string AutoPost = "update bcconfigurations set autopostgl = 1;";
+
     // Customer AR01 (account 1130-01); bank book BB-01 posts to 1120; wallet type W1 to 2190; item IT2's account group G2 to 4100.
     private const string Data = @"
         insert into bcar (code, name1, name2, accountcode, activestatus) values ('AR01', 'Alpha', 'Alpha Co', '1130-01', 1);
@@ -58,22 +60,26 @@ public class GLProcessARTests
     }
 
     [Fact]
-    public async Task Group6_SaleInvoice_PostsCustomerAccountItemRevenueAndTax()
+    public async Task Group6_SaleInvoice_ByDate_PostsCustomerAccountItemRevenueAndTax_AndAutoPostMarks()
     {
-        TestDatabase.Create(Data);
-        await PostAsync(6, p => p.Documents("SI1"));
+        TestDatabase.Create(Data + AutoPost);
+        await PostAsync(6, p => p.DocDateRange(new DateTime(2026, 1, 1), new DateTime(2026, 1, 31)));
 
         // the item line of 1070 includes 7% tax: 1070 * 7 / 107 = 70, so revenue 1000
         Assert.Equal(["1130-01:1070:0", "4100:0:1000", "2150:0:70"], Voucher("SI1"));
+        Assert.Equal(["SI1:1"], TestDatabase.Query("select docno, ispostgl from bcarinvoice"));
     }
 
     [Fact]
-    public async Task Group10_ARReceipt_ByName_PostsCustomerCashBankAndRounding()
+    public async Task Group10_ARReceipt_ByNameAndNumberRange_PostsCustomerCashBankAndRounding_AndAutoPostMarks()
     {
-        TestDatabase.Create(Data);
-        await PostByNameAsync(GLProcess.ARReceipt, "RC1");
+        TestDatabase.Create(Data + AutoPost);
+        var process = new GLProcess();
+        await process.IntitailAsync();
+        await process.StartProcessByNameAsync(p => { p.GLDocumentName = GLProcess.ARReceipt; p.StartDocNo = "RC1"; p.StopDocNo = "RC1"; });
 
         // credits 500.30 against debits 300 + 200: the rounding line debits the 0.30
         Assert.Equal(["1130-01:0:500.3", "1110:300:0", "1120:200:0", "4990:0.3:0"], Voucher("RC1"));
+        Assert.Equal(["RC1:1"], TestDatabase.Query("select docno, ispostgl from bcreceipt1"));
     }
 }

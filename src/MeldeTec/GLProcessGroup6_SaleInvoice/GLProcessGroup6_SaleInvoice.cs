@@ -511,7 +511,7 @@ public class GLProcessGroup6_SaleInvoice : GLProcessWorker
                try
                {
                   QX.BeginTransaction();
-                  await QX.ExeSQLCommandAsync(strUpdSQL);
+                  await QX.ExeSQLCommandAsync(strUpdSQL, lstParams);
                   QX.Commit();
                }
                catch (Exception ex)
