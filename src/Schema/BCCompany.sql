@@ -674,16 +674,16 @@ create table bcsalebranch (
 create table bcitemaccgroup (
     roworder int identity(1,1) primary key,
     code nvarchar(25),
-    itemaccount decimal(18,4) default 0,
-    revenueaccount decimal(18,4) default 0,
-    costaccount decimal(18,4) default 0,
-    premiumaccount decimal(18,4) default 0,
-    advertisingaccount decimal(18,4) default 0,
-    rewardaccount decimal(18,4) default 0,
-    brokenaccount decimal(18,4) default 0,
-    inaccount decimal(18,4) default 0,
-    outaccount decimal(18,4) default 0,
-    revenuegroup decimal(18,4) default 0
+    itemaccount nvarchar(25),
+    revenueaccount nvarchar(25),
+    costaccount nvarchar(25),
+    premiumaccount nvarchar(25),
+    advertisingaccount nvarchar(25),
+    rewardaccount nvarchar(25),
+    brokenaccount nvarchar(25),
+    inaccount nvarchar(25),
+    outaccount nvarchar(25),
+    revenuegroup nvarchar(25)
 );
 
 create table bcitem (

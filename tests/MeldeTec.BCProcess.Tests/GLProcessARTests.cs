@@ -7,13 +7,13 @@ public class GLProcessARTests
 {
     private const string AutoPost = "update bcconfigurations set autopostgl = 1;";
 
-    // Customer AR01 (account 1130-01); bank book BB-01 posts to 1120; wallet type W1 to 2190; item IT2's account group G2 to 4100.
+    // Customer AR01 (account 1130-01); bank book BB-01 posts to 1120; wallet type W1 to 2190; item IT2's account group G2 to 04100 (a code with its leading zero).
     private const string Data = @"
         insert into bcar (code, name1, name2, accountcode, activestatus) values ('AR01', 'Alpha', 'Alpha Co', '1130-01', 1);
         insert into bcbankbook (bookno, accountcode) values ('BB-01', '1120');
         insert into bcwallettype (code, accountcode) values ('W1', '2190');
         insert into bcitem (code, accgroupcode) values ('IT2', 'G2');
-        insert into bcitemaccgroup (code, itemaccount) values ('G2', '4100');
+        insert into bcitemaccgroup (code, itemaccount) values ('G2', '04100');
         insert into bcglformat (code, glbookcode, gldescription) values ('RD', 'RV', 'Deposit &AR_NAME&');
         insert into bcglformatsub (code, linenumber, accountcode, isdebit, condition) values
             ('RD', 1, '1110', 0, 4), ('RD', 2, '', 0, 7), ('RD', 3, '', 0, 31), ('RD', 4, '2180', 1, 1), ('RD', 5, '2150', 1, 2);
@@ -66,7 +66,7 @@ public class GLProcessARTests
         await PostAsync(6, p => p.DocDateRange(new DateTime(2026, 1, 1), new DateTime(2026, 1, 31)));
 
         // the item line of 1070 includes 7% tax: 1070 * 7 / 107 = 70, so revenue 1000
-        Assert.Equal(["1130-01:1070:0", "4100:0:1000", "2150:0:70"], Voucher("SI1"));
+        Assert.Equal(["1130-01:1070:0", "04100:0:1000", "2150:0:70"], Voucher("SI1"));
         Assert.Equal(["SI1:1"], TestDatabase.Query("select docno, ispostgl from bcarinvoice"));
     }
 
