@@ -44,11 +44,11 @@ public class GLProcessAPTests
         await choose(process.GLGroup(group)).StartProcessAsync(null);
     }
 
-    internal static async Task PostByNameAsync(string documentName, string docNo)
+    internal static async Task PostByNameAsync(Action<GLDocProcessParameter> choose)
     {
         var process = new GLProcess();
         await process.IntitailAsync();
-        await process.StartProcessByNameAsync(p => { p.GLDocumentName = documentName; p.DocNo = docNo; });
+        await process.StartProcessByNameAsync(choose);
     }
 
     internal static List<string> Voucher(string docNo) =>
@@ -106,7 +106,7 @@ public class GLProcessAPTests
         Assert.Equal(["PI1:1", "PS1:0"], TestDatabase.Query("select docno, ispostgl from bcapinvoice order by docno"));
 
         TestDatabase.Execute("delete from bctranssub");
-        await PostByNameAsync(GLProcess.PurchaseInvoice, "PI1");
+        await PostByNameAsync(p => { p.GLDocumentName = GLProcess.PurchaseInvoice; p.DocNo = "PI1"; });
         Assert.Equal(["1140:1000:0", "1160:70:0", "2110-01:0:1070"], Voucher("PI1"));
     }
 

@@ -53,7 +53,7 @@ public class GLProcessARTests
     public async Task Group40_ARAdvanceDeposit_ByName_PostsUnderSource38()
     {
         TestDatabase.Create(Data);
-        await PostByNameAsync(GLProcess.ARAdvanceDeposit, "ADV1");
+        await PostByNameAsync(p => { p.GLDocumentName = GLProcess.ARAdvanceDeposit; p.DocNo = "ADV1"; });
 
         Assert.Equal(["1110:500:0", "2185:0:500"], Voucher("ADV1"));
         Assert.Equal(["38"], TestDatabase.Query("select source from bctrans"));
@@ -74,9 +74,7 @@ public class GLProcessARTests
     public async Task Group10_ARReceipt_ByNameAndNumberRange_PostsCustomerCashBankAndRounding_AndAutoPostMarks()
     {
         TestDatabase.Create(Data + AutoPost);
-        var process = new GLProcess();
-        await process.IntitailAsync();
-        await process.StartProcessByNameAsync(p => { p.GLDocumentName = GLProcess.ARReceipt; p.StartDocNo = "RC1"; p.StopDocNo = "RC1"; });
+        await PostByNameAsync(p => { p.GLDocumentName = GLProcess.ARReceipt; p.StartDocNo = "RC1"; p.StopDocNo = "RC1"; });
 
         // credits 500.30 against debits 300 + 200: the rounding line debits the 0.30
         Assert.Equal(["1130-01:0:500.3", "1110:300:0", "1120:200:0", "4990:0.3:0"], Voucher("RC1"));

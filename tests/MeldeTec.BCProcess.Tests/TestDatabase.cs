@@ -19,7 +19,7 @@ internal static class TestDatabase
         insert into bcperiod (periodno, startdate, stopdate) values (2, '2026-02-01', '2026-02-28');
         insert into bcperiod (periodno, startdate, stopdate) values (3, '2026-03-01', '2026-03-31');";
 
-    public static string Create(string data)
+    public static void Create(string data)
     {
         DbProviderFactories.RegisterFactory("Microsoft.Data.SqlClient", SqlServerStandInFactory.Instance);
         string connectionString = $"Data Source={Path.Combine(Path.GetTempPath(), $"bc-test-{Guid.NewGuid():N}.db")}";
@@ -28,7 +28,6 @@ internal static class TestDatabase
         CompanyProfile.Periods = [];
         CompanyProfile.Initial();
         LocalCache.Clear();
-        return connectionString;
     }
 
     /// <summary>
