@@ -231,6 +231,20 @@ create table bcreceiptsub1 (
     reftype int default 0
 );
 
+create table bcrecbillitemsub (
+    roworder int identity(1,1) primary key,
+    docno nvarchar(25),
+    invoiceno nvarchar(25),
+    departcode nvarchar(25),
+    projectcode nvarchar(25),
+    allocatecode nvarchar(25),
+    jobcode nvarchar(25),
+    partcode nvarchar(25),
+    sidecode nvarchar(25),
+    branchcode nvarchar(25),
+    amount decimal(18,4) default 0
+);
+
 create table bcreceiptsub3 (
     roworder int identity(1,1) primary key,
     docno nvarchar(25),
@@ -776,6 +790,7 @@ create table bcirsub (
 create table bcarinvoicesub (
     roworder int identity(1,1) primary key,
     docno nvarchar(25),
+    linenumber int default 0,
     itemcode nvarchar(25),
     transstate int default 0,
     iscancel int default 0,

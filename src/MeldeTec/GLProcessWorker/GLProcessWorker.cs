@@ -210,15 +210,18 @@ namespace MeldeTec
                         currentDocNo = docItem.DocNo ?? "";
                         decimal? sumDebit = docItem.DocLines.Sum(l => l.Debit);
                         decimal sumFDebit = docItem.DocLines.Sum(l => l.FDebit);
+                        qxdb.BeginTransaction();
                         // 1. Save Header
                         await SaveHeaderAsync(qxdb, tb, docItem with { DocItem = docItem.DocItem with { Summary = sumDebit ?? 0, FSummary = sumFDebit } }).ConfigureAwait(false);
                         // 2. Save Lines
                         await SaveLineAsync(qxdb, tbSub, docItem).ConfigureAwait(false);
+                        qxdb.Commit();
 
                         savedCount++;
                     }
                     catch (Exception exInner)
                     {
+                        qxdb.Rollback();
                         _ = await QXLog.AddErrLogAsync("GLProcess::SaveDocAsync() => " + currentDocNo + ": " + exInner.Message);
                         failedCount++;
                     }
@@ -600,7 +603,7 @@ namespace MeldeTec
             decimal dValue = 0.0M;
             using (var qxdb = new QXDB(ConnectionString, DBServerType))
             {
-                var dbr = await qxdb.GetDataReaderAsync("select sum(sumofcost) as sumcost from bcarinvoicesub with (nolock) where iscancel = 0 and  transstate=0 and docno = @docNo", [("docNo", strDocNo)]).ConfigureAwait(false);
+                var dbr = await qxdb.GetDataReaderAsync("select sum(sumofcost) as sumcost from bcapinvoicesub with (nolock) where iscancel = 0 and  transstate=0 and docno = @docNo", [("docNo", strDocNo)]).ConfigureAwait(false);
                 if (dbr is not null && dbr.HasRows)
                 {
                     if (await dbr.ReadAsync())
@@ -880,6 +883,7 @@ namespace MeldeTec
                             {
                                 sumNet += taxAmount - avgTaxAmount;
                                 sumHome += taxAmount - avgTaxAmount;
+                                avgTaxAmount = 0; // the document's difference goes to one row only
                             }
                         }
 
@@ -1139,7 +1143,7 @@ namespace MeldeTec
                         "    bcarinvoicesub.jobno,\r\n" +
                         "    bcitem.code,\r\n" +
                         "    bcitem.excepttax\r\n" +
-                        "order by bcarinvoicesub.linenumber";
+                        "order by min(bcarinvoicesub.linenumber)";
                 }
                 else
                 {
@@ -1182,6 +1186,13 @@ namespace MeldeTec
                         decimal sumHome = QXDBRow.GetFieldValueDecimal(ref dbr1, "SUM_HOME");
                         decimal sumCost = QXDBRow.GetFieldValueDecimal(ref dbr1, "SUM_COST");
                         decimal sumNet = QXDBRow.GetFieldValueDecimal(ref dbr1, "SUM_NET");
+                        if (mode == 1)
+                        {
+                            billType = QXDBRow.GetFieldValueInt(ref dbr1, "BillType");
+                            taxType = QXDBRow.GetFieldValueInt(ref dbr1, "TaxType");
+                            taxRate = QXDBRow.GetFieldValueDecimal(ref dbr1, "TaxRate");
+                            taxNo = QXDBRow.GetFieldValueString(ref dbr1, "TaxNo");
+                        }
 
                         // หากเป็น 2: ใบกำกับภาษี 3: ใบกำกับภาษีแบบย่อ หรือ TaxNo ไม่ว่าง encode SumHome = BCARInvoiceSub.Amount
                         // หากเป็น 0: ใบเสนอราคา ให้ตรวจสอบ TaxType และ ListPrice ของ BCARInvoiceSub
@@ -1202,10 +1213,6 @@ namespace MeldeTec
                         }
                         else if (mode == 1)
                         {
-                            billType = QXDBRow.GetFieldValueInt(ref dbr1, "BillType");
-                            taxType = QXDBRow.GetFieldValueInt(ref dbr1, "TaxType");
-                            taxRate = QXDBRow.GetFieldValueDecimal(ref dbr1, "TaxRate");
-                            taxNo = QXDBRow.GetFieldValueString(ref dbr1, "TaxNo");
                             if (billType == 2 || billType == 3 || !string.IsNullOrWhiteSpace(taxNo))
                             {
                                 if (taxType == 0 && exceptTax != 1)
@@ -1305,7 +1312,7 @@ namespace MeldeTec
                     BCARInvoiceSub.JobCode,BCARInvoiceSub.BranchCode,
                     (BCARInvoiceSub.netamount) as sum_net, (BCARInvoiceSub.amount) as sum_amt,
                     (BCARInvoiceSub.amount*isnull(BCARInvoiceSub.exchangerate,1.0)) as sum_home2,
-                    (BCARInvoiceSub.homeamount) as sum_home
+                    (BCARInvoiceSub.homeamount) as sum_home, (BCARInvoiceSub.sumofcost) as sum_cost
                     from BCARInvoiceSub,BCItem
                     where BCARInvoiceSub.TransState=0 and BCARInvoiceSub.IsCancel = 0
                     and BCARInvoiceSub.ItemCode = BCItem.Code and BCARInvoiceSub.DocNo = @docNo
@@ -1318,7 +1325,7 @@ namespace MeldeTec
                     BCARInvoiceSub.JobCode,BCARInvoiceSub.BranchCode,
                     (BCARInvoiceSub.netamount) as sum_net, (BCARInvoiceSub.amount) as sum_amt,
                     (BCARInvoiceSub.amount*isnull(BCARInvoiceSub.exchangerate,1.0)) as sum_home2,
-                    (BCARInvoiceSub.homeamount) as sum_home
+                    (BCARInvoiceSub.homeamount) as sum_home, (BCARInvoiceSub.sumofcost) as sum_cost
                     from BCARInvoiceSub,BCItem
                     where BCARInvoiceSub.TransState=0 and BCARInvoiceSub.IsCancel = 0
                     and BCARInvoiceSub.ItemCode = BCItem.Code and BCARInvoiceSub.DocNo = @docNo
@@ -1382,6 +1389,13 @@ namespace MeldeTec
                         decimal sumHome = QXDBRow.GetFieldValueDecimal(ref dbr1, "SUM_HOME");
                         decimal sumCost = QXDBRow.GetFieldValueDecimal(ref dbr1, "SUM_COST");
                         decimal sumNet = QXDBRow.GetFieldValueDecimal(ref dbr1, "SUM_NET");
+                        if (mode == 1)
+                        {
+                            billType = QXDBRow.GetFieldValueInt(ref dbr1, "BillType");
+                            taxType = QXDBRow.GetFieldValueInt(ref dbr1, "TaxType");
+                            taxRate = QXDBRow.GetFieldValueDecimal(ref dbr1, "TaxRate");
+                            taxNo = QXDBRow.GetFieldValueString(ref dbr1, "TaxNo");
+                        }
 
                         if ((billType == 2 || billType == 3 || !string.IsNullOrEmpty(taxNo)) && taxType == 1 && exceptTax != 1)
                         {
@@ -1399,10 +1413,6 @@ namespace MeldeTec
                         }
                         else if (mode == 1)
                         {
-                            billType = QXDBRow.GetFieldValueInt(ref dbr1, "BillType");
-                            taxType = QXDBRow.GetFieldValueInt(ref dbr1, "TaxType");
-                            taxRate = QXDBRow.GetFieldValueDecimal(ref dbr1, "TaxRate");
-                            taxNo = QXDBRow.GetFieldValueString(ref dbr1, "TaxNo");
                             if (billType == 2 || billType == 3 || !string.IsNullOrEmpty(taxNo))
                             {
                                 if (taxType == 0 && exceptTax != 1)
@@ -1519,7 +1529,7 @@ namespace MeldeTec
                 {
                     sql1 = @"select BCAPInvoiceSub.DocNo,BCAPInvoiceSub.ProjectCode,BCAPInvoiceSub.AllocateCode,BCAPInvoiceSub.DepartCode,BCItem.Code,BCItem.ExceptTax,BCAPInvoiceSub.PartCode,BCAPInvoiceSub.SideCode,BCAPInvoiceSub.JobCode,BCAPInvoiceSub.BranchCode
                     ,Sum(BCAPInvoiceSub.netamount) as sum_net, Sum(BCAPInvoiceSub.amount) as sum_amt, Sum(BCAPInvoiceSub.amount*isnull(BCAPInvoiceSub.exchangerate,1.0)) as sum_home2
-                    ,Sum(BCAPInvoiceSub.homeamount) as sum_home
+                    ,Sum(BCAPInvoiceSub.homeamount) as sum_home, Sum(BCAPInvoiceSub.sumofcost) as sum_cost
                     from BCAPInvoiceSub,BCItem
                     where BCAPInvoiceSub.TransState=0 and BCAPInvoiceSub.IsCancel = 0 and BCAPInvoiceSub.ItemCode = BCItem.Code AND BCAPInvoiceSub.DocNo = @docNo
                     group by BCAPInvoiceSub.DocNo,BCAPInvoiceSub.ProjectCode,BCAPInvoiceSub.AllocateCode,BCAPInvoiceSub.DepartCode,BCItem.Code,BCItem.ExceptTax,BCAPInvoiceSub.PartCode,BCAPInvoiceSub.SideCode,BCAPInvoiceSub.JobCode,BCAPInvoiceSub.BranchCode
@@ -1541,7 +1551,7 @@ namespace MeldeTec
                     {
                         sql1 = @"select BCAPInvoiceSub.DocNo,BCAPInvoiceSub.ProjectCode,BCAPInvoiceSub.AllocateCode,BCAPInvoiceSub.DepartCode,BCItem.Code,BCAPInvoiceSub.JobNo,BCItem.ExceptTax,BCAPInvoiceSub.PartCode,BCAPInvoiceSub.SideCode,BCAPInvoiceSub.JobCode,BCAPInvoiceSub.BranchCode
             ,Sum(BCAPInvoiceSub.netamount) as sum_net, Sum(BCAPInvoiceSub.amount) as sum_amt, Sum(BCAPInvoiceSub.amount*isnull(BCAPInvoiceSub.exchangerate,1.0)) as sum_home2
-            ,Sum(BCAPInvoiceSub.homeamount) as sum_home
+            ,Sum(BCAPInvoiceSub.homeamount) as sum_home, Sum(BCAPInvoiceSub.sumofcost) as sum_cost
             from BCAPInvoiceSub,BCItem
             where BCAPInvoiceSub.TransState=0 and BCAPInvoiceSub.IsCancel = 0 and BCAPInvoiceSub.ItemCode = BCItem.Code AND BCAPInvoiceSub.DocNo = @docNo
             group by BCAPInvoiceSub.DocNo,BCAPInvoiceSub.ProjectCode,BCAPInvoiceSub.AllocateCode,BCAPInvoiceSub.DepartCode,BCItem.Code,BCAPInvoiceSub.JobNo,BCItem.ExceptTax,BCAPInvoiceSub.PartCode,BCAPInvoiceSub.SideCode,BCAPInvoiceSub.JobCode,BCAPInvoiceSub.BranchCode
@@ -1587,6 +1597,7 @@ namespace MeldeTec
                             {
                                 sumNet += taxAmount - avgTaxAmount;
                                 sumHome += taxAmount - avgTaxAmount;
+                                avgTaxAmount = 0; // the document's difference goes to one row only
                             }
                         }
 
@@ -1693,7 +1704,7 @@ namespace MeldeTec
                 {
                     sql1 = @"select BCAPInvoiceSub.DocNo,BCAPInvoiceSub.ProjectCode,BCAPInvoiceSub.AllocateCode,BCAPInvoiceSub.DepartCode,BCItem.Code,BCItem.ExceptTax,BCAPInvoiceSub.PartCode,BCAPInvoiceSub.SideCode,BCAPInvoiceSub.JobCode,BCAPInvoiceSub.BranchCode
                     ,Sum(BCAPInvoiceSub.netamount) as sum_net, Sum(BCAPInvoiceSub.amount) as sum_amt, Sum(BCAPInvoiceSub.amount*isnull(BCAPInvoiceSub.exchangerate,1.0)) as sum_home2
-                    ,Sum(BCAPInvoiceSub.homeamount) as sum_home
+                    ,Sum(BCAPInvoiceSub.homeamount) as sum_home, Sum(BCAPInvoiceSub.sumofcost) as sum_cost
                     from BCAPInvoiceSub,BCItem
                     where BCAPInvoiceSub.TransState=0 and BCAPInvoiceSub.IsCancel = 0 and BCAPInvoiceSub.ItemCode = BCItem.Code AND BCAPInvoiceSub.DocNo = @docNo
                     group by BCAPInvoiceSub.DocNo,BCAPInvoiceSub.ProjectCode,BCAPInvoiceSub.AllocateCode,BCAPInvoiceSub.DepartCode,BCItem.Code,BCItem.ExceptTax,BCAPInvoiceSub.PartCode,BCAPInvoiceSub.SideCode,BCAPInvoiceSub.JobCode,BCAPInvoiceSub.BranchCode
@@ -1715,7 +1726,7 @@ namespace MeldeTec
                     {
                         sql1 = @"select BCAPInvoiceSub.DocNo,BCAPInvoiceSub.ProjectCode,BCAPInvoiceSub.AllocateCode,BCAPInvoiceSub.DepartCode,BCItem.Code,BCAPInvoiceSub.JobNo,BCItem.ExceptTax,BCAPInvoiceSub.PartCode,BCAPInvoiceSub.SideCode,BCAPInvoiceSub.JobCode,BCAPInvoiceSub.BranchCode
             ,Sum(BCAPInvoiceSub.netamount) as sum_net, Sum(BCAPInvoiceSub.amount) as sum_amt, Sum(BCAPInvoiceSub.amount*isnull(BCAPInvoiceSub.exchangerate,1.0)) as sum_home2
-            ,Sum(BCAPInvoiceSub.homeamount) as sum_home
+            ,Sum(BCAPInvoiceSub.homeamount) as sum_home, Sum(BCAPInvoiceSub.sumofcost) as sum_cost
             from BCAPInvoiceSub,BCItem
             where BCAPInvoiceSub.TransState=0 and BCAPInvoiceSub.IsCancel = 0 and BCAPInvoiceSub.ItemCode = BCItem.Code AND BCAPInvoiceSub.DocNo = @docNo
             group by BCAPInvoiceSub.DocNo,BCAPInvoiceSub.ProjectCode,BCAPInvoiceSub.AllocateCode,BCAPInvoiceSub.DepartCode,BCItem.Code,BCAPInvoiceSub.JobNo,BCItem.ExceptTax,BCAPInvoiceSub.PartCode,BCAPInvoiceSub.SideCode,BCAPInvoiceSub.JobCode,BCAPInvoiceSub.BranchCode
@@ -1758,6 +1769,7 @@ namespace MeldeTec
                             {
                                 sumNet += taxAmount - avgTaxAmount;
                                 sumHome += taxAmount - avgTaxAmount;
+                                avgTaxAmount = 0; // the document's difference goes to one row only
                             }
                         }
 
@@ -1902,6 +1914,7 @@ namespace MeldeTec
             string sqlSub = @"SELECT DocNo,InvoiceNo,(select ProjectCode from BCPayment where DocNo = BCPaymentSub.DocNo) as ProjectCode
                                 ,(select DepartCode from BCPayment where DocNo = BCPaymentSub.DocNo) as DepartCode
                                 ,(select AllocateCode from BCPayment where DocNo = BCPaymentSub.DocNo) as AllocateCode
+                                ,(select JobNo from BCPayment where DocNo = BCPaymentSub.DocNo) as JobNo
                                 ,Sum(HomeAmount1) as SumHomeAmount1,Sum(PayAmount) as SumPayAmount
                                  from BCPaymentSub
                                  where TransState=0 and IsCancel = 0 AND DocNo = @docNo
