@@ -123,6 +123,7 @@ namespace MeldeTec
                                 DocLines = new List<GLDocLineItem>()
                             };
 
+                            containDepAmt = false;
                             var lines = GLFormatLines.GetEnumerator();
                             while (lines.MoveNext())
                             {

@@ -162,6 +162,7 @@ public class GLProcessGroup1_PurchaseInvoiceGoods : GLProcessWorker
                         var decROSumAmount = new decimal(0.0);
                         var decRNOSumAmount = new decimal(0.0);
                         //Loop posting format
+                        isPostGL = false;
                         foreach (var lnFormat in GLFormatLines)
                         {
                             condition = lnFormat.Condition;
@@ -293,7 +294,8 @@ public class GLProcessGroup1_PurchaseInvoiceGoods : GLProcessWorker
                                     var decBeforeDeposit1 = QXDBRow.GetFieldValueDecimal(ref dr, "SumOfDeposit1");
                                     var sumOfDeposit2Section4 = QXDBRow.GetFieldValueDecimal(ref dr, "SumOfDeposit2");
 
-                                    if (intTaxType == 1 && !string.IsNullOrEmpty(strTaxNo) ||
+                                    if (intTaxType == 1 && !string.IsNullOrEmpty(strTaxNo) &&
+                                        DocProcessParameter.SubDocType != (int)PurchaseInvoiceDocType.Invoice ||
                                         DocProcessParameter.SubDocType == (int)PurchaseInvoiceDocType.Reimbursement)
                                     {
                                         decROSumAmount = decAmountSection4;

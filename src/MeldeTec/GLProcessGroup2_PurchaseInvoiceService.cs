@@ -202,6 +202,7 @@ namespace MeldeTec
                             toSaveDoc.DocLines?.Add(lineItem);
                         }
 
+                        isCustomRule = false;
                         foreach (var glFormatLine in GLFormatLines)
                         {
                             int condition = glFormatLine.Condition;
@@ -216,7 +217,7 @@ namespace MeldeTec
                             switch (condition)
                             {
                                 case 1://應付帳款
-                                    decTransAmt = Math.Round(decTotalFCAmt + decRoundingDiffCreditAmount + decRoundingDiffDebitAmount, CompanyProfile.CostPoint);
+                                    decTransAmt = Math.Round(decTotalFCAmt + (decRoundingDiffCreditAmount + decRoundingDiffDebitAmount) / decExchangeRate, CompanyProfile.CostPoint);
                                     break;
                                 case 2: //餘額科目
                                     decTransAmt = 0;

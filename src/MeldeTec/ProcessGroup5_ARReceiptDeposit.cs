@@ -100,6 +100,7 @@ namespace MeldeTec
                                 DocLines = [],
                             };
 
+                            hasSpecialForeigner = false;
                             foreach (var itemLine in GLFormatLines)
                             {
                                 int condition = itemLine.Condition;

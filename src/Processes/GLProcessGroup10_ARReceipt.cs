@@ -106,6 +106,7 @@ namespace MeldeTec
                             };
 
                             // Prepare document lines here
+                            isRounding = false;
                             foreach (GLPostingFormatLine aLine in GLFormatLines)
                             {
                                 int conditionCode = aLine.Condition;

@@ -113,6 +113,7 @@ public class GLProcessGroup6_SaleInvoice : GLProcessWorker
                   DocLines = new List<GLDocLineItem>()
                };
 
+               isPositiveRoundingDiff = false;
                foreach (var formatLine in GLFormatLines)
                {
                   var intCondition = formatLine.Condition;
@@ -295,7 +296,7 @@ public class GLProcessGroup6_SaleInvoice : GLProcessWorker
                         if (intTaxType != 1 || string.IsNullOrEmpty(strTaxNo))
                            break;
 
-                        decMoney -= decTaxAmount1;
+                        decMoney = SumOfItemAmount - decTaxAmount1;
                         decMoney += decExceptTaxAmount1;
                         break;
                      case (int)enGLCondition.ARCurrentAccount:

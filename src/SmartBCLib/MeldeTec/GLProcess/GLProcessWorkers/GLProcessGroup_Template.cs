@@ -93,6 +93,7 @@ public class GLProcessGroup_Template : GLProcessWorker
                                 DocLines = new List<GLDocLineItem>()
                             };
 
+                            isMultiGL = false;
                             foreach (var line in GLFormatLines)
                             {
                                 var condition = line.Condition;
@@ -197,7 +198,7 @@ public class GLProcessGroup_Template : GLProcessWorker
                     try
                     {
                         DB.BeginTransaction();
-                        await DB.ExeSQLCommandAsync(sql, null);
+                        await DB.ExeSQLCommandAsync(sql, lstParameters);
                         DB.Commit();
                     }
                     catch (Exception ex)

@@ -110,6 +110,7 @@ public class GLProcessGroup9_APPayment : GLProcessWorker
                             DocLines = []
                         };
 
+                        isSumRoundAccount = false;
                         foreach (var fmtCondition in GLFormatLines)
                         {
                             var iCondition = fmtCondition.Condition;
