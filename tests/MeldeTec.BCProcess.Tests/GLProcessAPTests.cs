@@ -75,6 +75,28 @@ public class GLProcessAPTests
     }
 
     [Fact]
+    public async Task Group1_PurchaseInvoiceGoods_TaxIncludedInTheItems_CostAndAverageTax()
+    {
+        // PT1: items of 1070 include 7% tax (70); their cost is 1000. PA1: tax 70 of which 50 is claimed, so 20 adds to the first item account group only.
+        TestDatabase.Create(Data + @"
+            update bcconfigurations set useavgtax = 1;
+            insert into bcitem (code, accgroupcode) values ('IT3', 'G3');
+            insert into bcitemaccgroup (code, itemaccount) values ('G3', '1145');
+            insert into bcglformat (code, formatgroup, glbookcode) values ('PT', 1, 'PJ'), ('PA', 1, 'PJ');
+            insert into bcglformatsub (code, linenumber, accountcode, isdebit, condition) values
+                ('PT', 1, '5100', 0, 16), ('PT', 2, '1160', 0, 23), ('PT', 3, '', 1, 10), ('PT', 4, '1140', 0, 82), ('PT', 5, '5200', 1, 82),
+                ('PA', 1, '', 0, 15), ('PA', 2, '1160', 0, 2), ('PA', 3, '', 1, 10);
+            insert into bcapinvoice (docno, docdate, apcode, glformat, grirbillstatus, taxtype, taxno, taxrate, taxamount, avgtaxamount, sumofitemamount, netdebtamount) values
+                ('PT1', '2026-02-01', 'AP01', 'PT', 0, 1, 'T1', 7, 70, 0, 1070, 1070), ('PA1', '2026-02-02', 'AP01', 'PA', 0, 0, '', 7, 70, 50, 1000, 1070);
+            insert into bcapinvoicesub (docno, itemcode, amount, netamount, homeamount, sumofcost) values
+                ('PT1', 'IT1', 1070, 1070, 1070, 1000), ('PA1', 'IT1', 600, 600, 600, 600), ('PA1', 'IT3', 400, 400, 400, 400);");
+        await PostAsync(1, p => p.DocDateRange(new DateTime(2026, 2, 1), new DateTime(2026, 2, 28)));
+
+        Assert.Equal(["5100:1000:0", "1160:70:0", "2110-01:0:1070", "1140:1000:0", "5200:0:1000"], Voucher("PT1"));
+        Assert.Equal(["1140:620:0", "1145:400:0", "1160:50:0", "2110-01:0:1070"], Voucher("PA1"));
+    }
+
+    [Fact]
     public async Task Group2_PurchaseInvoiceService_ByDate_PostsItemAccountTaxAndSupplier_AndAutoPostMarks()
     {
         TestDatabase.Create(Data + "update bcconfigurations set autopostgl = 1;");
@@ -85,6 +107,21 @@ public class GLProcessAPTests
     }
 
     [Fact]
+    public async Task Group2_PurchaseInvoiceService_ForeignCurrency_AddsTheCostDifferenceInHomeCurrency()
+    {
+        // 100 at rate 2 is 200 at home against a cost of 199.50: the 0.50 difference is 0.25 in the invoice's currency
+        TestDatabase.Create(Data + @"
+            update bcconfigurations set multicurrency = 1;
+            insert into bcglformat (code, formatgroup, glbookcode) values ('PX', 2, 'PJ');
+            insert into bcglformatsub (code, linenumber, accountcode, isdebit, condition) values ('PX', 1, '1140', 0, 1);
+            insert into bcapinvoice (docno, docdate, apcode, glformat, grirbillstatus, exchangerate, beforetaxamount) values ('PX1', '2026-02-03', 'AP01', 'PX', 0, 2, 100);
+            insert into bcapinvoicesub (docno, itemcode, homeamount, sumofcost) values ('PX1', 'IT1', 199.5, 199.5);");
+        await PostAsync(2, p => p.Documents("PX1"));
+
+        Assert.Equal(["1140:200.5:0"], Voucher("PX1"));
+    }
+
+    [Fact]
     public async Task Group9_APPayment_PostsCashBankCurrentAccountAndRounding()
     {
         TestDatabase.Create(Data);
@@ -92,6 +129,61 @@ public class GLProcessAPTests
 
         // debits 1000.40 against credits 500 + 300 + 200: the 0.40 goes to the rounding line's account
         Assert.Equal(["2110-01:1000.4:0", "1110:0:500", "1120:0:300", "1190:0:200", "5990:0:0.4"], Voucher("PV1"));
+    }
+
+    [Fact]
+    public async Task Group9_APPayment_ByInvoice_CarriesThePaymentsJob()
+    {
+        TestDatabase.Create(Data + @"
+            update bcconfigurations set jobseparate = 1;
+            insert into bcglformat (code, formatgroup, glbookcode) values ('PJ', 9, 'PV');
+            insert into bcglformatsub (code, linenumber, accountcode, isdebit, condition) values ('PJ', 1, '2110-01', 0, 20), ('PJ', 2, '1110', 1, 7);
+            insert into bcpayment (docno, docdate, apcode, glformat, jobno, sumcashamount) values ('PV3', '2026-02-04', 'AP01', 'PJ', 'J1', 300);
+            insert into bcpaymentsub (docno, invoiceno, payamount, homeamount1) values ('PV3', 'PI1', 300, 300);");
+        await PostAsync(9, p => p.Documents("PV3"));
+
+        Assert.Equal(["2110-01:300:0:J1", "1110:0:300:J1"], TestDatabase.Query("select accountcode, debit, credit, jobcode from bctranssub where docno = 'PV3' order by linenumber"));
+    }
+
+    // For each group, A's format has rounding lines (90, 91) and B's has none; B, posted after A in the same run, is 0.50 out of balance.
+    private const string Rounding = @"
+        insert into bcglformat (code, formatgroup, glbookcode) values ('A0', 0, 'JV'), ('B0', 0, 'JV'), ('A1', 1, 'PJ'), ('B1', 1, 'PJ'), ('A2', 2, 'PJ'), ('B2', 2, 'PJ'), ('A9', 9, 'PV'), ('B9', 9, 'PV');
+        insert into bcglformatsub (code, linenumber, accountcode, isdebit, condition) values
+            ('A0', 1, '1150', 0, 1), ('A0', 2, '1110', 1, 5), ('A0', 3, '5990', 0, 90), ('A0', 4, '4990', 1, 91), ('B0', 1, '1150', 0, 1), ('B0', 2, '1110', 1, 5),
+            ('A1', 1, '1160', 0, 2), ('A1', 2, '1110', 1, 6), ('A1', 3, '5990', 0, 90), ('A1', 4, '4990', 1, 91), ('B1', 1, '1160', 0, 2), ('B1', 2, '1110', 1, 6),
+            ('A2', 1, '1160', 0, 3), ('A2', 2, '1110', 1, 7), ('A2', 3, '5990', 0, 90), ('A2', 4, '4990', 1, 91), ('B2', 1, '1160', 0, 3), ('B2', 2, '1110', 1, 7),
+            ('A9', 1, '2110-01', 0, 1), ('A9', 2, '1110', 1, 7), ('A9', 3, '5990', 0, 90), ('A9', 4, '4990', 1, 91), ('B9', 1, '2110-01', 0, 1), ('B9', 2, '1110', 1, 7);
+        insert into bcapdeposit (docno, docdate, apcode, glformat, beforetaxamount, sumcashamount) values ('A0', '2026-03-10', 'AP01', 'A0', 100, 100), ('B0', '2026-03-10', 'AP01', 'B0', 100.5, 100);
+        insert into bcapinvoice (docno, docdate, apcode, glformat, grirbillstatus, taxamount, sumcashamount) values
+            ('A1', '2026-03-11', 'AP01', 'A1', 0, 100, 100), ('B1', '2026-03-11', 'AP01', 'B1', 0, 100.5, 100), ('A2', '2026-03-12', 'AP01', 'A2', 0, 100, 100), ('B2', '2026-03-12', 'AP01', 'B2', 0, 100.5, 100);
+        insert into bcpayment (docno, docdate, apcode, glformat, sumhomeamount1, sumcashamount) values ('A9', '2026-03-19', 'AP01', 'A9', 100, 100), ('B9', '2026-03-19', 'AP01', 'B9', 100.5, 100);";
+
+    [Theory]
+    [InlineData(0)]
+    [InlineData(1)]
+    [InlineData(2)]
+    [InlineData(9)]
+    public Task GLRules_RoundingLineOnlyWhereTheDocumentsFormatHasOne(int group) => PostRoundingPairAsync(Data + Rounding, group);
+
+    /// <summary>
+    /// Posts the group's A and B of the day 2026-03-(10 + group) and checks that B has only its own two lines.
+    /// </summary>
+    internal static async Task PostRoundingPairAsync(string data, int group)
+    {
+        TestDatabase.Create(data);
+        var day = new DateTime(2026, 3, 10 + group);
+        await PostAsync(group, p => p.DocDateRange(day, day));
+
+        Assert.Equal(2, Voucher($"B{group}").Count);
+    }
+
+    [Fact]
+    public async Task GLRules_AVoucherWhoseLineFailsToSave_LeavesNoHeaderOrLines()
+    {
+        TestDatabase.Create(Data + "create trigger refuse_line before insert on bctranssub when new.accountcode = '2110-01' begin select raise(abort, 'line refused'); end;");
+        await PostAsync(1, p => p.Documents("PI1"));
+
+        Assert.Empty(TestDatabase.Query("select docno from bctrans union all select docno from bctranssub"));
     }
 
     [Fact]

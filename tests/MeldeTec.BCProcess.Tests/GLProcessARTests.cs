@@ -71,6 +71,57 @@ public class GLProcessARTests
     }
 
     [Fact]
+    public async Task Group6_SaleInvoice_TotalAmountTakesTaxOutAndExemptOnce_ProjectCostPostsTheCost()
+    {
+        // 1070 of taxed items (tax 70) and 100 exempt: sales 1000 + 100; the items cost 600
+        TestDatabase.Create(Data + @"
+            update bcconfigurations set excepttax = 1;
+            insert into bcchartofaccount (code) values ('5100');
+            insert into bcglformat (code, glbookcode) values ('SX', 'SV');
+            insert into bcglformatsub (code, linenumber, accountcode, isdebit, condition) values ('SX', 1, '4100', 1, 17), ('SX', 2, '5100', 0, 23);
+            insert into bcarinvoice (docno, docdate, arcode, glformat, billtype, taxtype, taxno, taxrate, taxamount, excepttaxamount, sumofitemamount, netdebtamount)
+                values ('SI2', '2026-02-01', 'AR01', 'SX', 1, 1, 'T2', 7, 70, 100, 1070, 1170);
+            insert into bcarinvoicesub (docno, linenumber, itemcode, amount, netamount, homeamount, exchangerate, sumofcost) values ('SI2', 1, 'IT2', 1070, 1070, 1070, 1, 600);");
+        await PostAsync(6, p => p.Documents("SI2"));
+
+        Assert.Equal(["4100:0:1100", "5100:600:0"], Voucher("SI2"));
+    }
+
+    [Fact]
+    public async Task Group10_ARReceipt_BillItems_TaxOfEachInvoiceByItsOwnSettings()
+    {
+        // IA's 107 includes 7% tax (100 without it); IB's 100 excludes it (107 with it)
+        TestDatabase.Create(Data + @"
+            insert into bcchartofaccount (code) values ('4100');
+            insert into bcglformat (code, glbookcode) values ('RS', 'RV');
+            insert into bcglformatsub (code, linenumber, accountcode, isdebit, condition) values ('RS', 1, '4100', 0, 32);
+            insert into bcreceipt1 (docno, docdate, arcode, glformat) values ('RC3', '2026-02-02', 'AR01', 'RS');
+            insert into bcarinvoice (docno, arcode, taxtype, taxno, taxrate) values ('IA', 'AR01', 1, 'TA', 7), ('IB', 'AR01', 0, 'TB', 7);
+            insert into bcreceiptsub1 (docno, invoiceno, invexchangerate) values ('RC3', 'IA', 1), ('RC3', 'IB', 1);
+            insert into bcrecbillitemsub (docno, invoiceno, amount) values ('RC3', 'IA', 107), ('RC3', 'IB', 100);");
+        await PostAsync(10, p => p.Documents("RC3"));
+
+        Assert.Equal(["4100:100:0", "4100:107:0"], Voucher("RC3"));
+    }
+
+    // For each group, A's format has rounding lines (90, 91) and B's has none; B, posted after A in the same run, is 0.50 out of balance.
+    private const string Rounding = @"
+        insert into bcglformat (code, glbookcode) values ('A5', 'RV'), ('B5', 'RV'), ('A6', 'SV'), ('B6', 'SV'), ('A10', 'RV'), ('B10', 'RV');
+        insert into bcglformatsub (code, linenumber, accountcode, isdebit, condition) values
+            ('A5', 1, '1110', 0, 4), ('A5', 2, '2180', 1, 1), ('A5', 3, '5990', 0, 90), ('A5', 4, '4990', 1, 91), ('B5', 1, '1110', 0, 4), ('B5', 2, '2180', 1, 1),
+            ('A6', 1, '1110', 0, 6), ('A6', 2, '4200', 1, 15), ('A6', 3, '5990', 0, 90), ('A6', 4, '4990', 1, 91), ('B6', 1, '1110', 0, 6), ('B6', 2, '4200', 1, 15),
+            ('A10', 1, '1110', 0, 6), ('A10', 2, '', 1, 2), ('A10', 3, '5990', 0, 90), ('A10', 4, '4990', 1, 91), ('B10', 1, '1110', 0, 6), ('B10', 2, '', 1, 2);
+        insert into bcardeposit (docno, docdate, arcode, glformat, sumcashamount, beforetaxamount) values ('A5', '2026-03-15', 'AR01', 'A5', 100, 100), ('B5', '2026-03-15', 'AR01', 'B5', 100.5, 100);
+        insert into bcarinvoice (docno, docdate, arcode, glformat, sumcashamount, otherincome) values ('A6', '2026-03-16', 'AR01', 'A6', 100, 100), ('B6', '2026-03-16', 'AR01', 'B6', 100.5, 100);
+        insert into bcreceipt1 (docno, docdate, arcode, glformat, sumcashamount, sumhomeamount1) values ('A10', '2026-03-20', 'AR01', 'A10', 100, 100), ('B10', '2026-03-20', 'AR01', 'B10', 100.5, 100);";
+
+    [Theory]
+    [InlineData(5)]
+    [InlineData(6)]
+    [InlineData(10)]
+    public Task GLRules_RoundingLineOnlyWhereTheDocumentsFormatHasOne(int group) => PostRoundingPairAsync(Data + Rounding, group);
+
+    [Fact]
     public async Task Group10_ARReceipt_ByNameAndNumberRange_PostsCustomerCashBankAndRounding_AndAutoPostMarks()
     {
         TestDatabase.Create(Data + AutoPost);
