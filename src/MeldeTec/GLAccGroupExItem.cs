@@ -53,25 +53,25 @@ public struct GLAccGroupExItem : IEquatable<GLAccGroupExItem>
     private readonly bool PrintMembers(StringBuilder builder)
     {
         builder.Append("AccGroupCode = ");
-        builder.Append((object?)AccGroupCode);
+        builder.Append(AccGroupCode);
         builder.Append(", ItemAccount = ");
-        builder.Append((object?)ItemAccount);
+        builder.Append(ItemAccount);
         builder.Append(", CostAccount = ");
-        builder.Append((object?)CostAccount);
+        builder.Append(CostAccount);
         builder.Append(", RevenueAccount = ");
-        builder.Append((object?)RevenueAccount);
+        builder.Append(RevenueAccount);
         builder.Append(", PremiumAccount = ");
-        builder.Append((object?)PremiumAccount);
+        builder.Append(PremiumAccount);
         builder.Append(", AdvertisingAccount = ");
-        builder.Append((object?)AdvertisingAccount);
+        builder.Append(AdvertisingAccount);
         builder.Append(", RewardAccount = ");
-        builder.Append((object?)RewardAccount);
+        builder.Append(RewardAccount);
         builder.Append(", BrokenAccount = ");
-        builder.Append((object?)BrokenAccount);
+        builder.Append(BrokenAccount);
         builder.Append(", InAccount = ");
-        builder.Append((object?)InAccount);
+        builder.Append(InAccount);
         builder.Append(", OutAccount = ");
-        builder.Append((object?)OutAccount);
+        builder.Append(OutAccount);
         return true;
     }
 

@@ -35,13 +35,13 @@ public struct GLAccGroupItem : IEquatable<GLAccGroupItem>
     private readonly bool PrintMembers(StringBuilder builder)
     {
         builder.Append("AccGroupCode = ");
-        builder.Append((object?)AccGroupCode);
+        builder.Append(AccGroupCode);
         builder.Append(", ItemAccount = ");
-        builder.Append((object?)ItemAccount);
+        builder.Append(ItemAccount);
         builder.Append(", CostAccount = ");
-        builder.Append((object?)CostAccount);
+        builder.Append(CostAccount);
         builder.Append(", RevenueAccount = ");
-        builder.Append((object?)RevenueAccount);
+        builder.Append(RevenueAccount);
         return true;
     }
 

@@ -61,21 +61,21 @@ public struct GLDocItem : IEquatable<GLDocItem>
     private readonly bool PrintMembers(System.Text.StringBuilder builder)
     {
         builder.Append("BookCode = ");
-        builder.Append((object)BookCode);
+        builder.Append(BookCode);
         builder.Append(", DocDate = ");
         builder.Append(DocDate.ToString());
         builder.Append(", DocNo = ");
-        builder.Append((object)DocNo);
+        builder.Append(DocNo);
         builder.Append(", MyDescription = ");
-        builder.Append((object)MyDescription);
+        builder.Append(MyDescription);
         builder.Append(", MyDescription1 = ");
-        builder.Append((object)MyDescription1);
+        builder.Append(MyDescription1);
         builder.Append(", MyDescription2 = ");
-        builder.Append((object)MyDescription2);
+        builder.Append(MyDescription2);
         builder.Append(", MyDescription3 = ");
-        builder.Append((object)MyDescription3);
+        builder.Append(MyDescription3);
         builder.Append(", CurrencyCode = ");
-        builder.Append((object)CurrencyCode);
+        builder.Append(CurrencyCode);
         builder.Append(", Summary = ");
         builder.Append(Summary.ToString());
         builder.Append(", FSummary = ");

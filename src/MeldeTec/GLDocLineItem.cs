@@ -104,7 +104,7 @@ public struct GLDocLineItem : IEquatable<GLDocLineItem>
     private readonly bool PrintMembers(StringBuilder builder)
     {
         builder.Append("AccountCode = ");
-        builder.Append((object?)AccountCode);
+        builder.Append(AccountCode);
         builder.Append(", Debit = ");
         builder.Append(Debit.ToString());
         builder.Append(", Credit = ");
@@ -116,23 +116,23 @@ public struct GLDocLineItem : IEquatable<GLDocLineItem>
         builder.Append(", IsDebit = ");
         builder.Append(IsDebit.ToString());
         builder.Append(", DepartCode = ");
-        builder.Append((object?)DepartCode);
+        builder.Append(DepartCode);
         builder.Append(", ProjectCode = ");
-        builder.Append((object?)ProjectCode);
+        builder.Append(ProjectCode);
         builder.Append(", AllocateCode = ");
-        builder.Append((object?)AllocateCode);
+        builder.Append(AllocateCode);
         builder.Append(", PartCode = ");
-        builder.Append((object?)PartCode);
+        builder.Append(PartCode);
         builder.Append(", SideCode = ");
-        builder.Append((object?)SideCode);
+        builder.Append(SideCode);
         builder.Append(", JobCode = ");
-        builder.Append((object?)JobCode);
+        builder.Append(JobCode);
         builder.Append(", BranchCode = ");
-        builder.Append((object?)BranchCode);
+        builder.Append(BranchCode);
         builder.Append(", Participant = ");
-        builder.Append((object?)Participant);
+        builder.Append(Participant);
         builder.Append(", ParticipantName = ");
-        builder.Append((object?)ParticipantName);
+        builder.Append(ParticipantName);
         return true;
     }
 

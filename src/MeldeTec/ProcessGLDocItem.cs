@@ -36,13 +36,13 @@ public struct ProcessGLDocItem : IEquatable<ProcessGLDocItem>
     private readonly bool PrintMembers(StringBuilder builder)
     {
         builder.Append("DocNo = ");
-        builder.Append((object?)DocNo);
+        builder.Append(DocNo);
         builder.Append(", GLFormatCode = ");
-        builder.Append((object?)GLFormatCode);
+        builder.Append(GLFormatCode);
         builder.Append(", DocItem = ");
         builder.Append(DocItem.ToString());
         builder.Append(", DocLines = ");
-        builder.Append((object?)DocLines);
+        builder.Append(DocLines);
         return true;
     }
 
