@@ -114,17 +114,14 @@ namespace MeldeTec
             if (ProcessParameter.ConditionList != null && ProcessParameter.ConditionList.Count > 0)
             {
                 this.DataRangeConditionSQL = ProcessParameter.ConditionList.MakeInOrEqSQL("code", true);
-                string condLocal = ProcessParameter.ConditionList.MakeInOrEqSQL("apcode", true);
             }
             else if (!string.IsNullOrEmpty(ProcessParameter.StartCondition) && !string.IsNullOrEmpty(ProcessParameter.StopCondition))
             {
                 this.DataRangeConditionSQL = $" code between '{ProcessParameter.StartCondition.Replace("'", "''")}' and '{ProcessParameter.StopCondition.Replace("'", "''")}'";
-                string condLocal = $" apcode between '{ProcessParameter.StartCondition.Replace("'", "''")}' and '{ProcessParameter.StopCondition.Replace("'", "''")}'";
             }
             var periods = CompanyProfile.Periods.Where(p => p.PeriodNo >= StartPeriodNo).OrderBy(p => p.PeriodNo).ToList();
             await LoadPrevPeriodStatesAsync();
             await PrepareAPProcessAsync();
-            var runningMode = BCProcessParamters.GetConfigValue("RunningMode");
             var lastPeriod = periods.Last();
             List<PeriodStateItem> periodStateItems = GetPeriodStateItemList(this.StartPeriodNo);
             List<PeriodDebtItem> debtTableItems = GetDebtTableItemList(this.StartPeriodNo);
@@ -133,7 +130,6 @@ namespace MeldeTec
                 foreach (var item in ProcessItems.Values)
                 {
                     await QXLog.AddLogAsync("Processing : " + item.ApCode + " ");
-                    var paramList = new List<(string key, dynamic? value)> { ("@apcode", item.ApCode) };
                     try
                     {
                         var periodStateTb = qxdb.GetMakeSQL("bcapperiodstate");
@@ -226,7 +222,6 @@ namespace MeldeTec
                                     advanceRetAmt = QXDBRow.GetFieldValueDecimal(ref dbrChq, "advanceRetAmt");
                                     advanceUseAmt = QXDBRow.GetFieldValueDecimal(ref dbrChq, "advanceUseAmt");
                                 }
-                                var chqAmt = chqInAmt - chqInPass - chqInCancel;
                             }
                             if (dbrChq != null)
                             {
@@ -294,7 +289,6 @@ namespace MeldeTec
             ,(select sum(round(payamount*isnull(invExchangerate,1.0),{CompanyProfile.AmountPoint})) from bcpaymentsub with (nolock) where  docdate between @startDate and @stopDate and (billtype= 8) and iscancel=0 and bcpaymentsub.apcode = bcap.code group by apcode) as advanceuseamt
             from bcap where activestatus =1 and code=@apCode order by code ";
 
-            var endPeriodState = new List<ARPeriodStateItem>();
             var dbr = await qxdb.GetDataReaderAsync(sql, new List<ValueTuple<string, object?>> {
                  ("@startDate", period.StartDate)
                 ,("@stopDate", period.StopDate)

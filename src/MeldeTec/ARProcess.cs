@@ -120,12 +120,10 @@ namespace MeldeTec
             if (ProcessParameter.ConditionList != null && ProcessParameter.ConditionList.Count > 0)
             {
                 this.DataRangeConditionSQL = ProcessParameter.ConditionList.MakeInOrEqSQL("code");
-                var sqlar = ProcessParameter.ConditionList.MakeInOrEqSQL("arcode");    
             }
             else if (!string.IsNullOrEmpty(this.ProcessParameter.StartCondition) && !string.IsNullOrEmpty(this.ProcessParameter.StopCondition))
             {
                 this.DataRangeConditionSQL = $" code between '{this.ProcessParameter.StartCondition.Replace("'", "''")}' and '{this.ProcessParameter.StopCondition.Replace("'", "''")}'";
-                var sqlar = $" arcode between '{this.ProcessParameter.StartCondition.Replace("'", "''")}' and '{this.ProcessParameter.StopCondition.Replace("'", "''")}'";
             }
 
             //--------------------------------------------------
@@ -136,8 +134,6 @@ namespace MeldeTec
 
             // 2) Prepare var and Items
             await PrepareARProcessAsync();
-
-            string runningMode = BCProcessParamters.GetConfigValue("RunningMode");
 
             // 3) เพิ่มการอ่าน bcar ที่ต้องประมวลผล
 

@@ -153,7 +153,6 @@ public class BCProcess
         QXDBServer dbType = BCProcessParamters.GetConfigValue<QXDBServer>("DBServerType");
         using (QXDB qxdb = new QXDB(sourceConnString, dbType))
         {
-            var _ = CompanyProfile.DefaultApName; // 1 for Name2, 0 for Name1  
             var dbr = await qxdb.GetDataReaderAsync("select code,persontype,name1,name2,accountcode from BCAP with (nolock) where upper(code) = @code", new List<(string, object)> { ("@code", code.ToUpper()) })
                                 .ConfigureAwait(false);
             if (dbr != null && dbr.HasRows)
@@ -163,7 +162,7 @@ public class BCProcess
                     string resultCode = QXDBRow.GetFieldValueString(ref dbr, "code");
                     string name1 = QXDBRow.GetFieldValueString(ref dbr, "name1");
                     string name2 = QXDBRow.GetFieldValueString(ref dbr, "name2");
-                    string name = (CompanyProfile.DefaultApName == 0) ? name1 : name2;
+                    string name = (CompanyProfile.DefaultApName == 0) ? name1 : name2; // 1 for Name2, 0 for Name1
                     var accountCode = QXDBRow.GetFieldValueString(ref dbr, "accountcode");
                     int personType = QXDBRow.GetFieldValueInt(ref dbr, "persontype");
                     resultPartner = new()
@@ -198,7 +197,6 @@ public class BCProcess
         QXDBServer dbType = BCProcessParamters.GetConfigValue<QXDBServer>("DBServerType");
         using (QXDB qxdb = new QXDB(sourceConnString, dbType))
         {
-            var _ = CompanyProfile.DefaultArName; // 1 for Name2, 0 for Name1
             var dbr = await qxdb.GetDataReaderAsync("select code,persontype,name1,name2,accountcode from BCAR with (nolock) where upper(code) = @code", new List<(string, object)> { ("@code", code.ToUpper()) })
                                 .ConfigureAwait(false);
             if (dbr != null && dbr.HasRows)
@@ -208,7 +206,7 @@ public class BCProcess
                     string resultCode = QXDBRow.GetFieldValueString(ref dbr, "code");
                     string name1 = QXDBRow.GetFieldValueString(ref dbr, "name1");
                     string name2 = QXDBRow.GetFieldValueString(ref dbr, "name2");
-                    string name = (CompanyProfile.DefaultArName == 0) ? name1 : name2;
+                    string name = (CompanyProfile.DefaultArName == 0) ? name1 : name2; // 1 for Name2, 0 for Name1
                     var accountCode = QXDBRow.GetFieldValueString(ref dbr, "accountcode");
                     int personType = QXDBRow.GetFieldValueInt(ref dbr, "persontype");
                     resultPartner = new()

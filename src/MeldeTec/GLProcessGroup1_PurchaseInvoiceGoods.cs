@@ -73,7 +73,6 @@ public class GLProcessGroup1_PurchaseInvoiceGoods : GLProcessWorker
                         var strAllocateCode = QXDBRow.GetFieldValueString(ref dr, "allocatecode");
 
                         var intTaxType = QXDBRow.GetFieldValueInt(ref dr, "Taxtype");
-                        var intBillType = QXDBRow.GetFieldValueInt(ref dr, "billtype");
                         var decTaxRate = QXDBRow.GetFieldValueDecimal(ref dr, "TaxRate");
                         var strTaxNo = QXDBRow.GetFieldValueString(ref dr, "TaxNo");
                         var decTaxAmount = QXDBRow.GetFieldValueDecimal(ref dr, "TaxAmount");
@@ -98,7 +97,6 @@ public class GLProcessGroup1_PurchaseInvoiceGoods : GLProcessWorker
                         }
                         var decCost = await GetSummaryCostAPInvoiceSubAsync(strDocNo).ConfigureAwait(false);
 
-                        var decGRAmount = new decimal(0.0);
                         var decAVTaxAmount = new decimal(0.0);
 
                         if (CompanyProfile.IsUseAvgTax)
@@ -291,7 +289,6 @@ public class GLProcessGroup1_PurchaseInvoiceGoods : GLProcessWorker
                                 case 16:
 
                                     var decAmountSection4 = QXDBRow.GetFieldValueDecimal(ref dr, "SumOfItemAmount");
-                                    var decBeforeDeposit1 = QXDBRow.GetFieldValueDecimal(ref dr, "SumOfDeposit1");
                                     var sumOfDeposit2Section4 = QXDBRow.GetFieldValueDecimal(ref dr, "SumOfDeposit2");
 
                                     if (intTaxType == 1 && !string.IsNullOrEmpty(strTaxNo) &&

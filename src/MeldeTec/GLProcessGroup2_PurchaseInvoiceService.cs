@@ -130,7 +130,6 @@ namespace MeldeTec
 
                         if (CompanyProfile.IsUseAvgTax)
                         {
-                            decimal decAvgTaxRate = QXDBRow.GetFieldValueDecimal(ref reader, "avgtaxrate");
                             decimal decAvgTaxAmount = QXDBRow.GetFieldValueDecimal(ref reader, "avgtaxamount");
                             if (decAvgTaxAmount > 0.0m)
                             {
@@ -208,7 +207,6 @@ namespace MeldeTec
                             int condition = glFormatLine.Condition;
                             int isDebit = glFormatLine.IsDebit;
                             string strAccountCode = glFormatLine.Account ?? "";
-                            int iProductAccGroup = GLFormat?.FormatGroup ?? 0;
                             decimal decTransAmt = 0.0m,
                                 decDebit = 0.0m,
                                 decCredit = 0.0m,

@@ -127,19 +127,15 @@ public class GLProcessGroup9_APPayment : GLProcessWorker
                                     var avgtaxamt = 0M;
                                     if (CompanyProfile.IsUseAvgTax)
                                     {
-                                        var avgtaxrate = QXDBRow.GetFieldValueDecimal(ref dr, "avgtaxrate");
                                         avgtaxamt = QXDBRow.GetFieldValueDecimal(ref dr, "avgtaxamount");
                                         if (avgtaxamt > 0)
                                         {
-                                            var tamt = amt;
                                             var taxamt = QXDBRow.GetFieldValueDecimal(ref dr, "TaxAmount");
 
-                                            amt = tamt + (taxamt - avgtaxamt);
+                                            amt = amt + (taxamt - avgtaxamt);
 
                                         }
                                     }
-
-                                    var netamt = QXDBRow.GetFieldValueDecimal(ref dr, "netamount");
 
                                     var depamt = QXDBRow.GetFieldValueDecimal(ref dr, "SumOfDeposit2");
                                     var earnestamt = QXDBRow.GetFieldValueDecimal(ref dr, "SumOfEarnest");
