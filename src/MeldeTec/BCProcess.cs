@@ -142,7 +142,7 @@ public class BCProcess
 
     public static async Task<PartnerItem> GetApPartner(string code)
     {
-        if (LocalCache.TryGetValue(LocalCacheName.BuildCacheName("AP", code), out PartnerItem partner))
+        if (LocalCache.TryGetValue(LocalCacheName.BuildCacheName(LocalCacheName.AP, code), out PartnerItem partner))
         {
             return partner;
         }
@@ -174,7 +174,7 @@ public class BCProcess
                         PersonType = personType,
                         AccountCode = accountCode
                     };
-                    LocalCache.Set(LocalCacheName.BuildCacheName("AP", code), resultPartner, TimeSpan.FromHours(1));
+                    LocalCache.Set(LocalCacheName.BuildCacheName(LocalCacheName.AP, code), resultPartner, TimeSpan.FromHours(1));
                 }
                 dbr.Close();
             }
@@ -187,7 +187,7 @@ public class BCProcess
     }
     public static async Task<PartnerItem> GetArPartner(string code)
     {
-        if (LocalCache.TryGetValue(LocalCacheName.BuildCacheName("AR", code), out PartnerItem partner))
+        if (LocalCache.TryGetValue(LocalCacheName.BuildCacheName(LocalCacheName.AR, code), out PartnerItem partner))
         {
             return partner;
         }
@@ -218,7 +218,7 @@ public class BCProcess
                         PersonType = personType,
                         AccountCode = accountCode
                     };
-                    LocalCache.Set(LocalCacheName.BuildCacheName("AR", code), resultPartner, TimeSpan.FromHours(1));
+                    LocalCache.Set(LocalCacheName.BuildCacheName(LocalCacheName.AR, code), resultPartner, TimeSpan.FromHours(1));
                 }
                 dbr.Close();
             }

@@ -54,7 +54,7 @@ namespace MeldeTec
 					}
 				}
 				dbr.Close();
-				LocalCache.Set("GLChartOfAccounts", chartOfAccounts);
+				LocalCache.Set(LocalCacheName.GLChartOfAccounts, chartOfAccounts);
 			}
 
 			string codeFilter = "";
@@ -86,7 +86,7 @@ namespace MeldeTec
 					}
 				}
 				dbrLine.Close();
-				LocalCache.Set("GLFormatSub", _formatLine);
+				LocalCache.Set(LocalCacheName.GLFormatSub, _formatLine);
 			}
 
 			var _format = new System.Collections.Concurrent.ConcurrentDictionary<string, List<GLPostingFormat?>>();
@@ -118,7 +118,7 @@ namespace MeldeTec
 					}
 				}
 				dbr.Close();
-				LocalCache.Set("GLFormat", _format);
+				LocalCache.Set(LocalCacheName.GLFormat, _format);
 			}
 
 		}

@@ -38,7 +38,7 @@ namespace MeldeTec
             {
                 throw new InvalidOperationException("GLTransType is not set correctly in the derived class implementation.");
             }
-            if (!LocalCache.ContainsKey("GLFormat"))
+            if (!LocalCache.ContainsKey(LocalCacheName.GLFormat))
             {
                 throw new InvalidOperationException("GLFormat is not loaded in LocalCache, please call GLProcess.IntitailAsync() before starting the process.");
             }
@@ -54,7 +54,7 @@ namespace MeldeTec
         /// <returns>A list of GLPostingFormatLine objects or null if not found.</returns>
         public List<GLPostingFormatLine> FindGLFormatLine(string formatCode)
         {
-            if (LocalCache.TryGetValue("GLFormatSub", out ConcurrentDictionary<string, List<GLPostingFormatLine?>?>? gLFormatSubs))
+            if (LocalCache.TryGetValue(LocalCacheName.GLFormatSub, out ConcurrentDictionary<string, List<GLPostingFormatLine?>?>? gLFormatSubs))
             {
                 if (gLFormatSubs == null)
                 {
@@ -78,7 +78,7 @@ namespace MeldeTec
         /// <returns>A GLPostingFormat object or null if not found.</returns>
         public GLPostingFormat? FindGLFormat(string formatCode)
         {
-            if (LocalCache.TryGetValue("GLFormat", out ConcurrentDictionary<string, List<GLPostingFormat?>?>? gLFormats))
+            if (LocalCache.TryGetValue(LocalCacheName.GLFormat, out ConcurrentDictionary<string, List<GLPostingFormat?>?>? gLFormats))
             {
                 if (gLFormats == null)
                 {
@@ -496,7 +496,7 @@ namespace MeldeTec
         {
             bookNo = bookNo.Replace(" ", "").Replace("-", "");
             string accountCode = "";
-            LocalCache.TryGetValue(LocalCacheName.BuildCacheName("BankAccountCode", bookNo), out accountCode);
+            LocalCache.TryGetValue(LocalCacheName.BuildCacheName(LocalCacheName.BankAccountCode, bookNo), out accountCode);
             if (!string.IsNullOrEmpty(accountCode))
             {
                 return accountCode;
@@ -515,7 +515,7 @@ namespace MeldeTec
                         {
                             accountCode = accCode;
                         }
-                        LocalCache.Set(LocalCacheName.BuildCacheName("BankAccountCode", code), accCode, TimeSpan.FromHours(1));
+                        LocalCache.Set(LocalCacheName.BuildCacheName(LocalCacheName.BankAccountCode, code), accCode, TimeSpan.FromHours(1));
                     }
                     dbr.Close();
                 }
@@ -678,7 +678,7 @@ namespace MeldeTec
         {
             result = default;
             bool found = false;
-            if (LocalCache.TryGetValue<T>(LocalCacheName.BuildCacheName("GLAccGroupItem", accGroupCode), out T? cachedResult))
+            if (LocalCache.TryGetValue<T>(LocalCacheName.BuildCacheName(LocalCacheName.GLAccGroupItem, accGroupCode), out T? cachedResult))
             {
                 result = cachedResult;
                 return true;
@@ -726,7 +726,7 @@ namespace MeldeTec
             }
             if (found && result != null)
             {
-                LocalCache.Set(LocalCacheName.BuildCacheName("GLAccGroupItem", accGroupCode), result);
+                LocalCache.Set(LocalCacheName.BuildCacheName(LocalCacheName.GLAccGroupItem, accGroupCode), result);
             }
             return found;
         }
@@ -743,7 +743,7 @@ namespace MeldeTec
         private bool TryGetChartOfAccount(string accountCode, out GLChartOfAccountItem? result)
         {
             result = null;
-            if (LocalCache.TryGetValue<List<GLChartOfAccountItem>>("GLChartOfAccounts", out var items))
+            if (LocalCache.TryGetValue<List<GLChartOfAccountItem>>(LocalCacheName.GLChartOfAccounts, out var items))
             {
                 result = items.FirstOrDefault(item => string.Compare(item.AccountCode, accountCode, StringComparison.OrdinalIgnoreCase) == 0);
                 return result.HasValue;
