@@ -422,8 +422,7 @@ public class GLProcessGroup6_SaleInvoice : GLProcessWorker
                      case (int)enGLCondition.CurrentAccount:
                         decMoney = QXDBRow.GetFieldValueDecimal(ref dbr, "sumcurrentacc");
 
-                        var strCurrentAccountCode = await GetCurrentAccountCodeAsync(strDocNo).ConfigureAwait(false);
-                        strAccount = strCurrentAccountCode;
+                        strAccount = await GetCurrentAccountCodeAsync(strDocNo).ConfigureAwait(false);
                         break;
                      case (int)enGLCondition.DynamicAccount:
                         isPositiveRoundingDiff = true;

@@ -266,8 +266,7 @@ public class GLProcessGroup9_APPayment : GLProcessWorker
                                     break;
                                 case 83:
                                     amt = QXDBRow.GetFieldValueDecimal(ref dr, "sumcurrentacc");
-                                    var curAcctCode = await GetCurrentAccountCodeAsync(DocNo).ConfigureAwait(false);
-                                    acct = curAcctCode;
+                                    acct = await GetCurrentAccountCodeAsync(DocNo).ConfigureAwait(false);
                                     break;
                                 case 90:
                                 case 91:
