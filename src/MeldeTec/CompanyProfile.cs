@@ -105,14 +105,14 @@ namespace MeldeTec
 
         public static PeriodItem? GetPeriodByNo(int periodNo)
         {
-            return Periods.FirstOrDefault(p => p.PeriodNo == periodNo);
+            return Periods.Cast<PeriodItem?>().FirstOrDefault(p => p!.Value.PeriodNo == periodNo);
         }
 
         public static PeriodItem? GetPeriodByDate(DateTime date)
         {
             PeriodItem? period = Periods.Cast<PeriodItem?>().FirstOrDefault(
                 p => p!.Value.StartDate <= date && p.Value.StopDate >= date);
-            return period ?? Periods.FirstOrDefault();
+            return period ?? Periods.OrderBy(p => p.PeriodNo).Cast<PeriodItem?>().FirstOrDefault();
         }
     }
 }
