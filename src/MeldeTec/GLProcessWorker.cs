@@ -745,7 +745,7 @@ namespace MeldeTec
             result = null;
             if (LocalCache.TryGetValue<List<GLChartOfAccountItem>>(LocalCacheName.GLChartOfAccounts, out var items))
             {
-                result = items.FirstOrDefault(item => string.Compare(item.AccountCode, accountCode, StringComparison.OrdinalIgnoreCase) == 0);
+                result = items.Cast<GLChartOfAccountItem?>().FirstOrDefault(item => string.Compare(item!.Value.AccountCode, accountCode, StringComparison.OrdinalIgnoreCase) == 0);
                 return result.HasValue;
             }
             return false;
