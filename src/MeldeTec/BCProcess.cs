@@ -40,7 +40,15 @@ public class BCProcess
         if (worker != null)
         {
             worker.ProcessParameter = this.ProcessParameter;
-            await worker.StartProcessAsync().ConfigureAwait(false); //避免在呼叫的執行緒上等待任務完成，改為背景執行，尤其是在 UI 執行緒上更要注意，因為這會導致UI執行緒卡住，直到任務完成才能響應其他事件。
+            try
+            {
+                await worker.StartProcessAsync().ConfigureAwait(false); //避免在呼叫的執行緒上等待任務完成，改為背景執行，尤其是在 UI 執行緒上更要注意，因為這會導致UI執行緒卡住，直到任務完成才能響應其他事件。
+            }
+            catch
+            {
+                Clear();
+                throw;
+            }
         }
         else
         {

@@ -17,7 +17,7 @@ namespace MeldeTec
 			var chartOfAccounts = new List<GLChartOfAccountItem>();
 			string? connectionString = GLProcessParamters.GetConfigValue<string>("ConnectionString") ?? throw new InvalidOperationException("Connection string is not configured.");
 			QXDBServer dbServerType = GLProcessParamters.GetConfigValue<QXDBServer>("DBServerType");
-			var qxdb = new QXDB(connectionString, dbServerType);
+			using var qxdb = new QXDB(connectionString, dbServerType);
 
 			DbDataReader? dbr;
 
@@ -53,9 +53,9 @@ namespace MeldeTec
 						chartOfAccounts.Add(glChartOfAccountItem);
 					}
 				}
-				dbr.Close();
 				LocalCache.Set(LocalCacheName.GLChartOfAccounts, chartOfAccounts);
 			}
+			dbr?.Close();
 
 			string codeFilter = "";
 			var _formatLine = new System.Collections.Concurrent.ConcurrentDictionary<string, List<GLPostingFormatLine?>>();
@@ -85,9 +85,9 @@ namespace MeldeTec
 						);
 					}
 				}
-				dbrLine.Close();
 				LocalCache.Set(LocalCacheName.GLFormatSub, _formatLine);
 			}
+			dbrLine?.Close();
 
 			var _format = new System.Collections.Concurrent.ConcurrentDictionary<string, List<GLPostingFormat?>>();
 			sSQL = $"SELECT code,name,formatgroup,glbookcode,gldescription,isdefault FROM BCGLFormat {codeFilter} with (nolock) order by code";
@@ -117,9 +117,9 @@ namespace MeldeTec
 						);
 					}
 				}
-				dbr.Close();
 				LocalCache.Set(LocalCacheName.GLFormat, _format);
 			}
+			dbr?.Close();
 
 		}
 
@@ -193,7 +193,15 @@ namespace MeldeTec
 			}
 
 			glProcess.DocProcessParameter = ProcessParameter;
-			await glProcess.StartProcessAsync().ConfigureAwait(false);
+			try
+			{
+				await glProcess.StartProcessAsync().ConfigureAwait(false);
+			}
+			catch
+			{
+				Clear();
+				throw;
+			}
 			Clear();
 			return;
 		}
