@@ -277,11 +277,12 @@ namespace MeldeTec
 
         private static void Initialize()
         {
-            Values = new ConcurrentDictionary<string, GLProcessItem>();
-            Values.TryAdd(GLProcess.ARDeposit, new GLProcessItem() { GLDocumentName = GLProcess.ARDeposit, GLGroup = 5, SourceTableName = "bcardeposit" });
-            Values.TryAdd(GLProcess.ARAdvanceDeposit, new GLProcessItem() { GLDocumentName = GLProcess.ARAdvanceDeposit, GLSource = 38, GLGroup = 40, SourceTableName = "bcardepositspecial" });
-            Values.TryAdd(GLProcess.ARReceipt, new GLProcessItem() { GLDocumentName = GLProcess.ARReceipt, GLGroup = 10, SourceTableName = "bcapinvoice" });
-            Values.TryAdd(GLProcess.PurchaseInvoice, new GLProcessItem() { GLDocumentName = GLProcess.PurchaseInvoice, GLGroup = 1, SourceTableName = "bcapinvoice" });
+            var values = new ConcurrentDictionary<string, GLProcessItem>();
+            values.TryAdd(GLProcess.ARDeposit, new GLProcessItem() { GLDocumentName = GLProcess.ARDeposit, GLGroup = 5, SourceTableName = "bcardeposit" });
+            values.TryAdd(GLProcess.ARAdvanceDeposit, new GLProcessItem() { GLDocumentName = GLProcess.ARAdvanceDeposit, GLSource = 38, GLGroup = 40, SourceTableName = "bcardepositspecial" });
+            values.TryAdd(GLProcess.ARReceipt, new GLProcessItem() { GLDocumentName = GLProcess.ARReceipt, GLGroup = 10, SourceTableName = "bcapinvoice" });
+            values.TryAdd(GLProcess.PurchaseInvoice, new GLProcessItem() { GLDocumentName = GLProcess.PurchaseInvoice, GLGroup = 1, SourceTableName = "bcapinvoice" });
+            Values = values;
         }
 
 
