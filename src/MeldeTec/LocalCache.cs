@@ -105,9 +105,9 @@ namespace MeldeTec
             ArgumentNullException.ThrowIfNull(_cache, nameof(_cache));
             ArgumentNullException.ThrowIfNull(key, nameof(key));
 
-            if (_cache.TryGetValue<T>(key, out var data) == true || data == null)
+            if (_cache.TryGetValue<T>(key, out var data) == false || data == null)
             {
-                if (data == null)
+                if (data == null || ContainsKey(key) == false)
                 {
                     if (updateAction != null)
                     {
