@@ -197,12 +197,10 @@ namespace MeldeTec
 			{
 				await glProcess.StartProcessAsync().ConfigureAwait(false);
 			}
-			catch
+			finally
 			{
 				Clear();
-				throw;
 			}
-			Clear();
 			return;
 		}
 

@@ -107,24 +107,21 @@ namespace MeldeTec
 
             if (_cache.TryGetValue<T>(key, out var data) == false || data == null)
             {
-                if (data == null || ContainsKey(key) == false)
+                if (updateAction != null)
                 {
-                    if (updateAction != null)
+                    data = await updateAction.Invoke();
+                    if (absoluteExpirationRelativeToNow.HasValue)
                     {
-                        data = await updateAction.Invoke();
-                        if (absoluteExpirationRelativeToNow.HasValue)
-                        {
-                            _cache.Set(key, data, absoluteExpirationRelativeToNow.Value);
-                        }
-                        else
-                        {
-                            _cache.Set(key, data, TimeSpan.FromDays(36500));
-                        }
+                        _cache.Set(key, data, absoluteExpirationRelativeToNow.Value);
                     }
-                    if (_cache.TryGetValue<T>(key, out data) == false)
+                    else
                     {
-                        await QXLog.AddLogAsync("Cache still not found for key: " + key + " after refresh.");
+                        _cache.Set(key, data, TimeSpan.FromDays(36500));
                     }
+                }
+                if (_cache.TryGetValue<T>(key, out data) == false)
+                {
+                    await QXLog.AddLogAsync("Cache still not found for key: " + key + " after refresh.");
                 }
                 return data;
             }
